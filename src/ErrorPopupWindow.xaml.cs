@@ -67,3 +67,38 @@ namespace TuneUP
         }
     }
 }
+
+namespace TuneUP.Components
+{
+    /// <summary>
+    /// The dialog behind ErrorPopup.Show: a message and one or two buttons. Result stays None when
+    /// the window is closed without a button.
+    /// </summary>
+    public partial class ErrorPopupWindow : Window
+    {
+        public MessageBoxResult Result { get; private set; } = MessageBoxResult.None;
+
+        public ErrorPopupWindow()
+        {
+            InitializeComponent();
+        }
+
+        public void SetMessage(string message)
+        {
+            MessageText.Text = message;
+        }
+
+        public void ConfigureButtons(string primary, string? secondary)
+        {
+            PrimaryActionButton.Content = primary;
+            SecondaryActionButton.Content = secondary;
+            SecondaryActionButton.Visibility = secondary == null ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        public void SetResult(MessageBoxResult result)
+        {
+            Result = result;
+            Close();
+        }
+    }
+}

@@ -19,6 +19,7 @@ using System.IO;
 using System.Windows.Controls.Primitives;
 
 using System.Text.Json.Nodes;
+using TuneUP.Services;
 
 namespace TuneUP
 {

@@ -10,7 +10,7 @@ namespace TuneUP
 {
     internal static class TemizlikMain
     {
-        internal static void ExecuteCmd(string command, int show)
+        internal static void ExecuteCmd(string command, int show = 1)
         {
             if (string.IsNullOrWhiteSpace(command))
             {

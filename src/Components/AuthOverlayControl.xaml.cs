@@ -1934,7 +1934,7 @@ namespace TuneUP.Components
             return string.IsNullOrWhiteSpace(version) ? "unknown" : version;
         }
 
-        private static bool IsPaidPlan(string? plan)
+        internal static bool IsPaidPlan(string? plan)
         {
             return !string.IsNullOrWhiteSpace(plan) &&
                    !string.Equals(plan, "free", StringComparison.OrdinalIgnoreCase);
@@ -2545,4 +2545,9 @@ namespace TuneUP.Components
             return null;
         }
     }
+
+    /// <summary>
+    /// What the Authenticated event tells the window: the name to show, the photo and the plan.
+    /// </summary>
+    public sealed record AuthUserInfo(string DisplayName, string? PhotoUrl, string? Plan);
 }

@@ -8,7 +8,6 @@
  * other buttons and clears the flag. The processor, graphics and memory benches run winsat and
  * read a score from its XML output, while the disk bench times a 2 GiB temp file.
  */
-using Microsoft.Win32.TaskScheduler;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

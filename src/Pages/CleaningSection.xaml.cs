@@ -28,6 +28,8 @@ using System.IO;
 
 namespace TuneUP.Pages
 {
+    using TemizlikMain = TuneUP.Components.TemizlikMain;
+
     public partial class CleaningSection : UserControl
     {
         /// <summary>

@@ -31,6 +31,8 @@ using TuneUP.Services;
 
 namespace TuneUP.Pages
 {
+    using TemizlikMain = TuneUP.Components.TemizlikMain;
+
     public partial class ControlPanelSection : UserControl
     {
         /// <summary>

@@ -1,0 +1,185 @@
+/*
+ * The program's one window: it owns the settings, the remote data, the telemetry and one instance
+ * of every page, and shows one page at a time in its content area. Pages reach it through
+ * Application.Current.MainWindow and call back into the navigation methods below. The account
+ * overlay lies over the whole window; only its Authenticated event makes a user paid.
+ */
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using TuneUP.Components;
+using TuneUP.Pages;
+using TuneUP.Services;
+
+namespace TuneUP
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// Set only from the account overlay's Authenticated event; every page and Telemetry read it.
+        /// </summary>
+        public static bool IsProUser { get; set; }
+
+        public Settings settings;
+        public GenelDb geneldb;
+        public Telemetry telemetry;
+
+        public readonly CleaningSection CleaningSectionView;
+        public readonly SoftwareUpdateSection SoftwareUpdateSectionView;
+        public readonly UninstallerSection UninstallerSectionView;
+        public readonly BenchmarkSection BenchmarkSectionView;
+        public readonly TimelineSection TimelineSectionView;
+
+        /// <summary>
+        /// The page that opened the timeline, shown again by NavigateBackFromTimeline.
+        /// </summary>
+        private UserControl? _pageBeforeTimeline;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            settings = new Settings();
+            geneldb = new GenelDb();
+            telemetry = new Telemetry();
+
+            CleaningSectionView = new CleaningSection();
+            SoftwareUpdateSectionView = new SoftwareUpdateSection();
+            UninstallerSectionView = new UninstallerSection();
+            BenchmarkSectionView = new BenchmarkSection();
+            TimelineSectionView = new TimelineSection();
+
+            ShowPage(CleaningSectionView);
+
+            SoftwareUpdateSectionView.EnsureLoaded();
+            UninstallerSectionView.EnsureLoaded();
+
+            AuthOverlay.Authenticated += AuthOverlay_Authenticated;
+            Loaded += MainWindow_Loaded;
+        }
+
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            _ = Task.Run(() => telemetry.SendTelemetryAsync());
+
+            try
+            {
+                await AuthOverlay.BeginAutoLogin();
+            }
+            catch
+            {
+                // A failed silent sign-in leaves the user signed out.
+            }
+
+            if (!string.IsNullOrWhiteSpace(App.PendingAuthLink))
+            {
+                var link = App.PendingAuthLink;
+                App.PendingAuthLink = null;
+                AuthOverlay.HandleExternalAuthLink(link);
+            }
+        }
+
+        private void ShowPage(UserControl page)
+        {
+            PageHost.Content = page;
+        }
+
+        public void ShowBenchmarkSection() => ShowPage(BenchmarkSectionView);
+
+        public void ShowUninstallerSection() => ShowPage(UninstallerSectionView);
+
+        /// <summary>
+        /// The toolbox page joins the build with its own issue; until then its back buttons land on
+        /// the first page.
+        /// </summary>
+        public void ShowToolboxSection() => ShowPage(CleaningSectionView);
+
+        public void ShowTimelineSection()
+        {
+            if (PageHost.Content is UserControl current && current != TimelineSectionView)
+            {
+                _pageBeforeTimeline = current;
+            }
+
+            TimelineSectionView.LoadHistory();
+            ShowPage(TimelineSectionView);
+        }
+
+        public void NavigateBackFromTimeline()
+        {
+            ShowPage(_pageBeforeTimeline ?? CleaningSectionView);
+        }
+
+        /// <summary>
+        /// The cleaning page calls this on each scan and clean click; the telemetry payload carries
+        /// the cleaned total, so it is sent again, off the UI thread.
+        /// </summary>
+        public void Power_Click(object sender, RoutedEventArgs e)
+        {
+            _ = Task.Run(() => telemetry.SendTelemetryAsync());
+        }
+
+        private void NavCleaning_Click(object sender, RoutedEventArgs e) => ShowPage(CleaningSectionView);
+
+        private void NavSoftwareUpdate_Click(object sender, RoutedEventArgs e) => ShowPage(SoftwareUpdateSectionView);
+
+        private void NavTimeline_Click(object sender, RoutedEventArgs e) => ShowTimelineSection();
+
+        /// <summary>
+        /// Raised again on every profile or plan change, so everything here may repeat.
+        /// </summary>
+        private void AuthOverlay_Authenticated(object? sender, AuthUserInfo user)
+        {
+            AccountNameText.Text = user.DisplayName;
+            LoginButton.Visibility = Visibility.Collapsed;
+            LogoutButton.Visibility = Visibility.Visible;
+            IsProUser = AuthOverlayControl.IsPaidPlan(user.Plan);
+            ApplyProState(IsProUser);
+            telemetry.SetUser(user.DisplayName);
+        }
+
+        private void ApplyProState(bool isProUser)
+        {
+            CleaningSectionView.SetProState(isProUser);
+            SoftwareUpdateSectionView.SetProState(isProUser);
+            UninstallerSectionView.SetProState(isProUser);
+            BenchmarkSectionView.SetProState(isProUser);
+        }
+
+        /// <summary>
+        /// The overlay calls this when the session is revoked elsewhere, then shows its own message.
+        /// </summary>
+        public void PerformLogout()
+        {
+            AccountNameText.Text = string.Empty;
+            LoginButton.Visibility = Visibility.Visible;
+            LogoutButton.Visibility = Visibility.Collapsed;
+            IsProUser = false;
+            ApplyProState(false);
+        }
+
+        private void Login_Click(object sender, RoutedEventArgs e) => AuthOverlay.ShowLogin();
+
+        private void Logout_Click(object sender, RoutedEventArgs e)
+        {
+            AuthOverlay.ClearRememberedLogin();
+            PerformLogout();
+        }
+
+        /// <summary>
+        /// App's pipe listener calls this on the UI thread with a link a second instance forwarded.
+        /// </summary>
+        public void HandleExternalAuthLink(string link)
+        {
+            Show();
+            if (WindowState == WindowState.Minimized)
+            {
+                WindowState = WindowState.Normal;
+            }
+
+            Activate();
+            AuthOverlay.HandleExternalAuthLink(link);
+        }
+    }
+}
