@@ -26,6 +26,7 @@ namespace TuneUP
         public Telemetry telemetry;
 
         public readonly CleaningSection CleaningSectionView;
+        public readonly SystemRepairSection SystemRepairSectionView;
         public readonly SoftwareUpdateSection SoftwareUpdateSectionView;
         public readonly UninstallerSection UninstallerSectionView;
         public readonly BenchmarkSection BenchmarkSectionView;
@@ -45,6 +46,7 @@ namespace TuneUP
             telemetry = new Telemetry();
 
             CleaningSectionView = new CleaningSection();
+            SystemRepairSectionView = new SystemRepairSection();
             SoftwareUpdateSectionView = new SoftwareUpdateSection();
             UninstallerSectionView = new UninstallerSection();
             BenchmarkSectionView = new BenchmarkSection();
@@ -122,6 +124,8 @@ namespace TuneUP
 
         private void NavCleaning_Click(object sender, RoutedEventArgs e) => ShowPage(CleaningSectionView);
 
+        private void NavSystemRepair_Click(object sender, RoutedEventArgs e) => ShowPage(SystemRepairSectionView);
+
         private void NavSoftwareUpdate_Click(object sender, RoutedEventArgs e) => ShowPage(SoftwareUpdateSectionView);
 
         private void NavTimeline_Click(object sender, RoutedEventArgs e) => ShowTimelineSection();
@@ -142,6 +146,7 @@ namespace TuneUP
         private void ApplyProState(bool isProUser)
         {
             CleaningSectionView.SetProState(isProUser);
+            SystemRepairSectionView.SetProState(isProUser);
             SoftwareUpdateSectionView.SetProState(isProUser);
             UninstallerSectionView.SetProState(isProUser);
             BenchmarkSectionView.SetProState(isProUser);
