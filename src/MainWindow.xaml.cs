@@ -8,6 +8,7 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using TuneUP.Components;
 using TuneUP.Pages;
 using TuneUP.Services;
@@ -25,11 +26,13 @@ namespace TuneUP
         public GenelDb geneldb;
         public Telemetry telemetry;
 
+        public readonly ControlPanelSection ControlPanelSectionView;
         public readonly CleaningSection CleaningSectionView;
         public readonly SystemRepairSection SystemRepairSectionView;
         public readonly SoftwareUpdateSection SoftwareUpdateSectionView;
         public readonly UninstallerSection UninstallerSectionView;
         public readonly BenchmarkSection BenchmarkSectionView;
+        public readonly StartupManagerSection StartupManagerSectionView;
         public readonly TimelineSection TimelineSectionView;
 
         /// <summary>
@@ -45,17 +48,20 @@ namespace TuneUP
             geneldb = new GenelDb();
             telemetry = new Telemetry();
 
+            ControlPanelSectionView = new ControlPanelSection();
             CleaningSectionView = new CleaningSection();
             SystemRepairSectionView = new SystemRepairSection();
             SoftwareUpdateSectionView = new SoftwareUpdateSection();
             UninstallerSectionView = new UninstallerSection();
             BenchmarkSectionView = new BenchmarkSection();
+            StartupManagerSectionView = new StartupManagerSection();
             TimelineSectionView = new TimelineSection();
 
-            ShowPage(CleaningSectionView);
+            ShowPage(ControlPanelSectionView);
 
             SoftwareUpdateSectionView.EnsureLoaded();
             UninstallerSectionView.EnsureLoaded();
+            StartupManagerSectionView.EnsureLoaded();
 
             AuthOverlay.Authenticated += AuthOverlay_Authenticated;
             Loaded += MainWindow_Loaded;
@@ -91,11 +97,13 @@ namespace TuneUP
 
         public void ShowUninstallerSection() => ShowPage(UninstallerSectionView);
 
+        public void ShowStartupManagerSection() => ShowPage(StartupManagerSectionView);
+
         /// <summary>
         /// The toolbox page joins the build with its own issue; until then its back buttons land on
         /// the first page.
         /// </summary>
-        public void ShowToolboxSection() => ShowPage(CleaningSectionView);
+        public void ShowToolboxSection() => ShowPage(ControlPanelSectionView);
 
         public void ShowTimelineSection()
         {
@@ -110,7 +118,34 @@ namespace TuneUP
 
         public void NavigateBackFromTimeline()
         {
-            ShowPage(_pageBeforeTimeline ?? CleaningSectionView);
+            ShowPage(_pageBeforeTimeline ?? ControlPanelSectionView);
+        }
+
+        /// <summary>
+        /// The dashboard's quick-tool buttons hand over their Tag; an unknown tag does nothing.
+        /// </summary>
+        public void NavigateQuickTool(string tag)
+        {
+            switch (tag)
+            {
+                case "Cleaning": ShowPage(CleaningSectionView); break;
+                case "SystemRepair": ShowPage(SystemRepairSectionView); break;
+                case "SoftwareUpdate": ShowPage(SoftwareUpdateSectionView); break;
+                case "StartupManager": ShowStartupManagerSection(); break;
+                case "Uninstaller": ShowUninstallerSection(); break;
+                case "Toolbox": ShowToolboxSection(); break;
+            }
+        }
+
+        /// <summary>
+        /// The dashboard's quick-tool cards: the sender's string Tag names the page.
+        /// </summary>
+        public void ControlPanelQuickTool_Click(object sender, MouseButtonEventArgs e)
+        {
+            if (sender is FrameworkElement { Tag: string tag })
+            {
+                NavigateQuickTool(tag);
+            }
         }
 
         /// <summary>
@@ -121,6 +156,8 @@ namespace TuneUP
         {
             _ = Task.Run(() => telemetry.SendTelemetryAsync());
         }
+
+        private void NavDashboard_Click(object sender, RoutedEventArgs e) => ShowPage(ControlPanelSectionView);
 
         private void NavCleaning_Click(object sender, RoutedEventArgs e) => ShowPage(CleaningSectionView);
 
