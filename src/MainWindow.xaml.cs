@@ -33,6 +33,9 @@ namespace TuneUP
         public readonly UninstallerSection UninstallerSectionView;
         public readonly BenchmarkSection BenchmarkSectionView;
         public readonly StartupManagerSection StartupManagerSectionView;
+        public readonly ToolboxSection ToolboxSectionView;
+        public readonly FileFinderSection FileFinderSectionView;
+        public readonly SecureShredderSection SecureShredderSectionView;
         public readonly TimelineSection TimelineSectionView;
 
         /// <summary>
@@ -55,6 +58,9 @@ namespace TuneUP
             UninstallerSectionView = new UninstallerSection();
             BenchmarkSectionView = new BenchmarkSection();
             StartupManagerSectionView = new StartupManagerSection();
+            ToolboxSectionView = new ToolboxSection();
+            FileFinderSectionView = new FileFinderSection();
+            SecureShredderSectionView = new SecureShredderSection();
             TimelineSectionView = new TimelineSection();
 
             ShowPage(ControlPanelSectionView);
@@ -99,11 +105,11 @@ namespace TuneUP
 
         public void ShowStartupManagerSection() => ShowPage(StartupManagerSectionView);
 
-        /// <summary>
-        /// The toolbox page joins the build with its own issue; until then its back buttons land on
-        /// the first page.
-        /// </summary>
-        public void ShowToolboxSection() => ShowPage(ControlPanelSectionView);
+        public void ShowToolboxSection() => ShowPage(ToolboxSectionView);
+
+        public void ShowFileFinderSection() => ShowPage(FileFinderSectionView);
+
+        public void ShowSecureShredderSection() => ShowPage(SecureShredderSectionView);
 
         public void ShowTimelineSection()
         {
@@ -164,6 +170,8 @@ namespace TuneUP
         private void NavSystemRepair_Click(object sender, RoutedEventArgs e) => ShowPage(SystemRepairSectionView);
 
         private void NavSoftwareUpdate_Click(object sender, RoutedEventArgs e) => ShowPage(SoftwareUpdateSectionView);
+
+        private void NavToolbox_Click(object sender, RoutedEventArgs e) => ShowToolboxSection();
 
         private void NavTimeline_Click(object sender, RoutedEventArgs e) => ShowTimelineSection();
 

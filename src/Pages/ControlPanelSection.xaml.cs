@@ -1042,7 +1042,7 @@ namespace TuneUP.Pages
         /// larger units with at most one decimal. Example: 1,572,864 bytes become 1536 KB and then
         /// 1.5 MB; a negative input shows "0 B".
         /// </summary>
-        private static string FormatBytes(long bytes)
+        internal static string FormatBytes(long bytes)
         {
             if (bytes < 0)
             {
