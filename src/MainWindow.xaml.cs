@@ -36,6 +36,7 @@ namespace TuneUP
         public readonly ToolboxSection ToolboxSectionView;
         public readonly FileFinderSection FileFinderSectionView;
         public readonly SecureShredderSection SecureShredderSectionView;
+        public readonly WindowsTweaksSection WindowsTweaksSectionView;
         public readonly TimelineSection TimelineSectionView;
 
         /// <summary>
@@ -61,6 +62,7 @@ namespace TuneUP
             ToolboxSectionView = new ToolboxSection();
             FileFinderSectionView = new FileFinderSection();
             SecureShredderSectionView = new SecureShredderSection();
+            WindowsTweaksSectionView = new WindowsTweaksSection();
             TimelineSectionView = new TimelineSection();
 
             ShowPage(ControlPanelSectionView);
@@ -170,6 +172,8 @@ namespace TuneUP
         private void NavSystemRepair_Click(object sender, RoutedEventArgs e) => ShowPage(SystemRepairSectionView);
 
         private void NavSoftwareUpdate_Click(object sender, RoutedEventArgs e) => ShowPage(SoftwareUpdateSectionView);
+
+        private void NavTweaks_Click(object sender, RoutedEventArgs e) => ShowPage(WindowsTweaksSectionView);
 
         private void NavToolbox_Click(object sender, RoutedEventArgs e) => ShowToolboxSection();
 

@@ -52,6 +52,10 @@ namespace TuneUP
     { "AdvancedOption4", false }
 };
 
+        /// <summary>
+        /// The Windows tweaks page's switches by WindowsMain name; a missing name is off.
+        /// </summary>
+        public Dictionary<string, bool> tweaks { get; set; } = new Dictionary<string, bool>();
 
     }
     public class Settings

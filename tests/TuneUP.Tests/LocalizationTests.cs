@@ -71,7 +71,7 @@ namespace TuneUP.Tests
                          .Where(f => (f.EndsWith(".cs") || f.EndsWith(".xaml")) && !f.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")))
             {
                 string text = File.ReadAllText(file);
-                foreach (Match m in Regex.Matches(text, "LocalizationManager\\.Instance\\[\"(\\w+)\"\\]|Binding \\[(\\w+)\\]|\"((?:AuthError|Language|ControlPanel_DiskHealthStatus)_\\w+|Benchmark_(?:CPU|GPU|RAM|Disk)|Cleaning_Status_\\w+)\""))
+                foreach (Match m in Regex.Matches(text, "LocalizationManager\\.Instance\\[\"(\\w+)\"\\]|Binding \\[(\\w+)\\]|\"((?:AuthError|Language|ControlPanel_DiskHealthStatus|Tweaks)_\\w+|Benchmark_(?:CPU|GPU|RAM|Disk)|Cleaning_Status_\\w+)\""))
                 {
                     used.Add(m.Groups.Cast<Group>().Skip(1).First(g => g.Success).Value);
                 }
