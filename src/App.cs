@@ -27,6 +27,9 @@ public partial class App : Application
         _instanceMutex = new Mutex(true, "TuneUPWpfSingleton", out createdNew);
         if (!createdNew)
         {
+            // A TuneUP:// link opened while the program runs goes to the running instance.
+            var link = Array.Find(e.Args, arg => arg.StartsWith("TuneUP://", StringComparison.OrdinalIgnoreCase));
+            if (link != null) SendAuthLinkToRunningInstance(link);
             using (EventWaitHandle wh = new EventWaitHandle(false, EventResetMode.ManualReset, "TuneUP-Bring-Window-To-Front"))
             {
                 wh.Set();

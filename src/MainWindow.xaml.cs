@@ -2,9 +2,14 @@
  * The program's one window: it owns the settings, the remote data, the telemetry and one instance
  * of every page, and shows one page at a time in its content area. Pages reach it through
  * Application.Current.MainWindow and call back into the navigation methods below. The account
- * overlay lies over the whole window; only its Authenticated event makes a user paid.
+ * overlay lies over the whole window; only its Authenticated event makes a user paid. With the
+ * kucult setting on, closing or minimizing hides the window to its tray icon; a second instance
+ * brings it back through a named event.
  */
 using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -20,7 +25,7 @@ namespace TuneUP
         /// <summary>
         /// Set only from the account overlay's Authenticated event; every page and Telemetry read it.
         /// </summary>
-        public static bool IsProUser { get; set; }
+        public static bool IsProUser { get; private set; }
 
         public Settings settings;
         public GenelDb geneldb;
@@ -37,12 +42,23 @@ namespace TuneUP
         public readonly FileFinderSection FileFinderSectionView;
         public readonly SecureShredderSection SecureShredderSectionView;
         public readonly WindowsTweaksSection WindowsTweaksSectionView;
+        public readonly SettingsSection SettingsSectionView;
         public readonly TimelineSection TimelineSectionView;
 
         /// <summary>
         /// The page that opened the timeline, shown again by NavigateBackFromTimeline.
         /// </summary>
         private UserControl? _pageBeforeTimeline;
+
+        /// <summary>
+        /// Set by the tray's Exit, so that closing then exits even with kucult on.
+        /// </summary>
+        private bool _exiting;
+
+        /// <summary>
+        /// The run-at-startup logon task passes --fromstarter: the window then starts in the tray.
+        /// </summary>
+        private readonly bool _startInTray = Environment.GetCommandLineArgs().Contains("--fromstarter");
 
         public MainWindow()
         {
@@ -63,6 +79,7 @@ namespace TuneUP
             FileFinderSectionView = new FileFinderSection();
             SecureShredderSectionView = new SecureShredderSection();
             WindowsTweaksSectionView = new WindowsTweaksSection();
+            SettingsSectionView = new SettingsSection();
             TimelineSectionView = new TimelineSection();
 
             ShowPage(ControlPanelSectionView);
@@ -73,11 +90,19 @@ namespace TuneUP
 
             AuthOverlay.Authenticated += AuthOverlay_Authenticated;
             Loaded += MainWindow_Loaded;
+            StateChanged += MainWindow_StateChanged;
+            ListenForBringToFront();
         }
 
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            if (_startInTray)
+            {
+                Hide();
+            }
+
             _ = Task.Run(() => telemetry.SendTelemetryAsync());
+            _ = ShowRemoteNoticesAsync();
 
             try
             {
@@ -175,6 +200,8 @@ namespace TuneUP
 
         private void NavTweaks_Click(object sender, RoutedEventArgs e) => ShowPage(WindowsTweaksSectionView);
 
+        private void NavSettings_Click(object sender, RoutedEventArgs e) => ShowPage(SettingsSectionView);
+
         private void NavToolbox_Click(object sender, RoutedEventArgs e) => ShowToolboxSection();
 
         private void NavTimeline_Click(object sender, RoutedEventArgs e) => ShowTimelineSection();
@@ -226,6 +253,12 @@ namespace TuneUP
         /// </summary>
         public void HandleExternalAuthLink(string link)
         {
+            ShowFromTray();
+            AuthOverlay.HandleExternalAuthLink(link);
+        }
+
+        private void ShowFromTray()
+        {
             Show();
             if (WindowState == WindowState.Minimized)
             {
@@ -233,7 +266,87 @@ namespace TuneUP
             }
 
             Activate();
-            AuthOverlay.HandleExternalAuthLink(link);
+        }
+
+        private void HideToTray()
+        {
+            Hide();
+            string date = DateTime.Now.ToString();
+            _ = Task.Run(() => telemetry.SendKucult(date));
+        }
+
+        /// <summary>
+        /// A second instance sets this event before it shuts down; the window then comes forward.
+        /// </summary>
+        private void ListenForBringToFront()
+        {
+            var listener = new Thread(() =>
+            {
+                using var signal = new EventWaitHandle(false, EventResetMode.AutoReset, "TuneUP-Bring-Window-To-Front");
+                while (signal.WaitOne())
+                {
+                    signal.Reset();
+                    Dispatcher.BeginInvoke(ShowFromTray);
+                }
+            })
+            { IsBackground = true };
+            listener.Start();
+        }
+
+        private void MainWindow_StateChanged(object? sender, EventArgs e)
+        {
+            if (WindowState == WindowState.Minimized && settings.settings.kucult)
+            {
+                HideToTray();
+            }
+        }
+
+        protected override void OnClosing(CancelEventArgs e)
+        {
+            if (!_exiting && settings.settings.kucult)
+            {
+                e.Cancel = true;
+                HideToTray();
+                return;
+            }
+
+            var current = settings.settings;
+            string settingsText = $"kucult: {current.kucult}, runatstartup: {current.runatstartup}, smart: {current.smart}, dil: {LanguageService.CurrentCultureCode}";
+            string date = DateTime.Now.ToString();
+            try
+            {
+                Task.Run(() => telemetry.SendKapat(date, settingsText)).Wait(TimeSpan.FromSeconds(3));
+            }
+            catch
+            {
+                // Exiting does not wait on a failed report.
+            }
+
+            TrayIcon.Dispose();
+            base.OnClosing(e);
+        }
+
+        private void TrayOpen_Click(object sender, RoutedEventArgs e) => ShowFromTray();
+
+        private void TrayExit_Click(object sender, RoutedEventArgs e)
+        {
+            _exiting = true;
+            Close();
+        }
+
+        /// <summary>
+        /// Once the remote app document is in: a one-line notice when another version is
+        /// published, and the published notifications.
+        /// </summary>
+        private async Task ShowRemoteNoticesAsync()
+        {
+            await geneldb.InitializationTask;
+            if (geneldb.UpdateAvailable)
+            {
+                UpdateNoticeText.Text = string.Format(LocalizationManager.Instance["Notice_UpdateAvailable"], geneldb.lastVersion);
+            }
+
+            NotificationsText.Text = string.Join("  •  ", geneldb.notifications);
         }
     }
 }
