@@ -479,16 +479,17 @@ namespace TuneUP.Pages
                 // Skips the dashed separator line under the header.
                 if (line.StartsWith("-")) continue;
 
-                // Lower-cased so the keyword checks ignore case; a line matching any keyword is
-                // skipped as a notice, footer or repeated header.
+                // Lower-cased so the notice checks ignore case; a notice, the footer ("3 upgrades
+                // available.") or a repeated header is skipped. Header words are matched as whole
+                // column words, so rows whose names or ids merely contain them (VideoLAN.VLC) and
+                // rows with a "< 1.0" version are kept.
                 string cleanLine = line.ToLower();
+                var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (cleanLine.Contains("following packages") || cleanLine.Contains("explicit targeting") ||
-                    cleanLine.Contains("upgrade available") || cleanLine.Contains("pinning") ||
+                    cleanLine.Contains("upgrade available") || cleanLine.Contains("upgrades available") || cleanLine.Contains("pinning") ||
                     cleanLine.Contains("package(s)") || cleanLine.Contains("paketlerde") ||
                     cleanLine.Contains("have version numbers that cannot be determined") ||
-                    cleanLine.Contains('<') || cleanLine.Contains('>') ||
-                    cleanLine.Contains("name") || cleanLine.Contains("id") ||
-                    cleanLine.Contains("version") || cleanLine.Contains("source") || cleanLine.Contains("available"))
+                    ((words.Contains("Id") || words.Contains("Kimlik")) && (words.Contains("Version") || words.Contains("Sürüm"))))
                 {
                     continue;
                 }
