@@ -56,8 +56,9 @@ namespace TuneUP
 
         private async Task GetDataAsync()
         {
-            string secondMessageLink = "https://firestore.googleapis.com/v1/projects/your-firebase-project-id/databases/(default)/documents/TuneUpDB/app";
-            string urlBlacklist = "https://firestore.googleapis.com/v1/projects/your-firebase-project-id/databases/(default)/documents/TuneUpDB/blacklist";
+            string documents = $"{EnvConfig.Get("FIRESTORE_URL") ?? "https://firestore.googleapis.com"}/v1/projects/{EnvConfig.Get("FIREBASE_PROJECT_ID") ?? "your-firebase-project-id"}/databases/(default)/documents";
+            string secondMessageLink = $"{documents}/TuneUpDB/app";
+            string urlBlacklist = $"{documents}/TuneUpDB/blacklist";
 
             // One client serves both requests, which run one after the other, so the blacklist is
             // fetched only after the app document has been handled.

@@ -23,9 +23,12 @@ namespace TuneUP.Components
 {
     public partial class AuthOverlayControl : UserControl
     {
-        private const string FirebaseProjectId = "your-firebase-project-id";
-        private const string SiteBaseUrl = "https://www.app-portal.example";
-        private static readonly Uri GoogleTokenExchangeEndpoint = new($"https://us-central1-{FirebaseProjectId}.cloudfunctions.net/googleTokenExchange");
+        private static readonly string FirebaseProjectId = EnvConfig.Get("FIREBASE_PROJECT_ID") ?? "your-firebase-project-id";
+        private static readonly string SiteBaseUrl = EnvConfig.Get("SITE_BASE_URL") ?? "https://www.app-portal.example";
+        private static readonly string CloudFunctionsUrl = EnvConfig.Get("CLOUD_FUNCTIONS_URL") ?? $"https://us-central1-{FirebaseProjectId}.cloudfunctions.net";
+        private static readonly string FirestoreUrl = EnvConfig.Get("FIRESTORE_URL") ?? "https://firestore.googleapis.com";
+        private static readonly string GoogleAccountsUrl = EnvConfig.Get("GOOGLE_ACCOUNTS_URL") ?? "https://accounts.google.com";
+        private static readonly Uri GoogleTokenExchangeEndpoint = new($"{CloudFunctionsUrl}/googleTokenExchange");
         private const string GoogleOAuthScope = "openid email profile";
         private const string AppSessionRevokedCode = "APP_SESSION_REVOKED";
         private static readonly Uri TwoFactorEndpoint = new($"{SiteBaseUrl}/api/user/two-factor");
@@ -678,7 +681,7 @@ namespace TuneUP.Components
         {
             try
             {
-                var registerUrl = "https://www.app-portal.example/auth?mode=register";
+                var registerUrl = $"{SiteBaseUrl}/auth?mode=register";
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = registerUrl,
@@ -695,7 +698,7 @@ namespace TuneUP.Components
         {
             try
             {
-                var resetUrl = "https://www.app-portal.example/forgot";
+                var resetUrl = $"{SiteBaseUrl}/forgot";
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = resetUrl,
@@ -1378,7 +1381,7 @@ namespace TuneUP.Components
             try
             {
                 var url =
-                    $"https://firestore.googleapis.com/v1/projects/{FirebaseProjectId}/databases/(default)/documents/userSecurity/{uid}";
+                    $"{FirestoreUrl}/v1/projects/{FirebaseProjectId}/databases/(default)/documents/userSecurity/{uid}";
                 using var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
 
@@ -1434,7 +1437,7 @@ namespace TuneUP.Components
             try
             {
                 var request = new HttpRequestMessage(HttpMethod.Get,
-                    $"https://us-central1-{FirebaseProjectId}.cloudfunctions.net/planStatus");
+                    $"{CloudFunctionsUrl}/planStatus");
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
                 request.Headers.Add("x-tuneup-client", "wpf");
                 using var response = await AuthHttpClient.SendAsync(request);
@@ -1524,7 +1527,7 @@ namespace TuneUP.Components
             var clientId = Uri.EscapeDataString(GoogleOAuthClientId ?? string.Empty);
             var redirect = Uri.EscapeDataString(redirectUri);
             var challenge = Uri.EscapeDataString(codeChallenge);
-            return $"https://accounts.google.com/o/oauth2/v2/auth?client_id={clientId}&redirect_uri={redirect}&response_type=code&scope={scope}&code_challenge={challenge}&code_challenge_method=S256&access_type=offline&include_granted_scopes=true&prompt=consent";
+            return $"{GoogleAccountsUrl}/o/oauth2/v2/auth?client_id={clientId}&redirect_uri={redirect}&response_type=code&scope={scope}&code_challenge={challenge}&code_challenge_method=S256&access_type=offline&include_granted_scopes=true&prompt=consent";
         }
 
         private static async Task<string?> WaitForAuthCodeAsync(HttpListener listener)
@@ -2114,7 +2117,7 @@ namespace TuneUP.Components
 
             try
             {
-                var url = $"https://identitytoolkit.googleapis.com/v1/accounts:lookup?key={FirebaseApiKey}";
+                var url = $"{FirebaseAuthService.IdentityToolkitUrl}/v1/accounts:lookup?key={FirebaseApiKey}";
                 var payload = JsonSerializer.Serialize(new { idToken });
                 using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(url));
                 request.Content = new StringContent(payload, Encoding.UTF8, "application/json");
@@ -2496,7 +2499,7 @@ namespace TuneUP.Components
         {
             try
             {
-                var authUrl = "https://www.app-portal.example/auth?desktop=1";
+                var authUrl = $"{SiteBaseUrl}/auth?desktop=1";
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = authUrl,

@@ -1,10 +1,10 @@
 /*
  * Builds a case-insensitive settings cache on first use. It merges top-level string properties
- * from appsettings.json files, two built-in defaults, and KEY=VALUE lines from the first .env file
- * found. Keys from every source pass through NormalizeKey, so "FirebaseApiKey" and
- * "FIREBASE_API_KEY" land on the same entry, and blocked keys are dropped. The first source to
- * store a key keeps it, and .env lines also set process environment variables. Get loads lazily
- * and falls back to the process environment for keys that no file supplied.
+ * from appsettings.json files and KEY=VALUE lines from the first .env file found. Keys from every
+ * source pass through NormalizeKey, so "FirebaseApiKey" and "FIREBASE_API_KEY" land on the same
+ * entry, and blocked keys are dropped. The first source to store a key keeps it, and .env lines
+ * also set process environment variables. Get loads lazily and falls back to the process
+ * environment, and then to two built-in defaults, for keys that no file supplied.
  */
 using System;
 using System.Collections.Generic;
@@ -49,8 +49,8 @@ namespace TuneUP.Services
             // with a different path, and an exception thrown while reading the .env file is not
             // retried.
             _loaded = true;
-            // JSON values and defaults are stored before .env is read, and the first-writer check
-            // below keeps them when a .env line has the same key.
+            // JSON values are stored before .env is read, and the first-writer check below keeps
+            // them when a .env line has the same key.
             LoadJsonDefaults();
             if (string.IsNullOrWhiteSpace(path))
             {
@@ -129,7 +129,8 @@ namespace TuneUP.Services
                 return envValue;
             }
 
-            return null;
+            // A default is never cached, so a value supplied later still wins over it.
+            return Defaults.TryGetValue(key, out var defaultValue) ? defaultValue : null;
         }
 
         private static string? ResolveEnvPath()
@@ -228,9 +229,6 @@ namespace TuneUP.Services
                 {
                 }
             }
-
-            // Defaults fill only the keys that no JSON file supplied.
-            ApplyDefaults();
         }
 
         private static IEnumerable<string> ResolveJsonPaths()
@@ -291,17 +289,6 @@ namespace TuneUP.Services
                 .Replace("_O_A_U_T_H_", "_OAUTH_", StringComparison.Ordinal)
                 .Replace("_O_A_U_T_H", "_OAUTH", StringComparison.Ordinal)
                 .Replace("O_A_U_T_H_", "OAUTH_", StringComparison.Ordinal);
-        }
-
-        private static void ApplyDefaults()
-        {
-            foreach (var entry in Defaults)
-            {
-                if (!Cache.ContainsKey(entry.Key))
-                {
-                    Cache[entry.Key] = entry.Value;
-                }
-            }
         }
     }
 }

@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 
 namespace TuneUP.Services
@@ -33,6 +34,10 @@ namespace TuneUP.Services
         {
             PropertyNameCaseInsensitive = true
         };
+
+        internal static string IdentityToolkitUrl => EnvConfig.Get("IDENTITY_TOOLKIT_URL") ?? "https://identitytoolkit.googleapis.com";
+
+        private static string SecureTokenUrl => EnvConfig.Get("SECURE_TOKEN_URL") ?? "https://securetoken.googleapis.com";
 
         public FirebaseAuthService(string apiKey)
         {
@@ -114,7 +119,7 @@ namespace TuneUP.Services
                 return FirebaseAuthResult.Fail("REFRESH_TOKEN_MISSING");
             }
 
-            var url = $"https://securetoken.googleapis.com/v1/token?key={_apiKey}";
+            var url = $"{SecureTokenUrl}/v1/token?key={_apiKey}";
             // This endpoint takes a form-encoded body rather than JSON, so it does not go through
             // SendCustomRequestAsync.
             using var content = new FormUrlEncodedContent(new Dictionary<string, string>
@@ -194,7 +199,7 @@ namespace TuneUP.Services
 
         private async Task<FirebaseAuthResult> SendCustomRequestAsync(string method, object payload)
         {
-            var url = $"https://identitytoolkit.googleapis.com/v1/{method}?key={_apiKey}";
+            var url = $"{IdentityToolkitUrl}/v1/{method}?key={_apiKey}";
             var json = JsonSerializer.Serialize(payload);
             using var response = await _httpClient.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"));
 
@@ -373,7 +378,7 @@ namespace TuneUP.Services
         private async Task<FirebaseLookupUser?> LookupUserAsync(string idToken)
         {
             var payload = JsonSerializer.Serialize(new { idToken });
-            var url = $"https://identitytoolkit.googleapis.com/v1/accounts:lookup?key={_apiKey}";
+            var url = $"{IdentityToolkitUrl}/v1/accounts:lookup?key={_apiKey}";
             using var response = await _httpClient.PostAsync(url, new StringContent(payload, Encoding.UTF8, "application/json"));
             var body = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)
@@ -447,14 +452,18 @@ namespace TuneUP.Services
     }
 
     /// <summary>
-    /// Deserialization target for the secure-token refresh reply; only IdToken and RefreshToken are
-    /// read from it.
+    /// Deserialization target for the secure-token refresh reply, whose names are snake_case;
+    /// only IdToken and RefreshToken are read from it.
     /// </summary>
     public sealed class FirebaseTokenRefreshResponse
     {
+        [JsonPropertyName("id_token")]
         public string? IdToken { get; set; }
+        [JsonPropertyName("refresh_token")]
         public string? RefreshToken { get; set; }
+        [JsonPropertyName("user_id")]
         public string? UserId { get; set; }
+        [JsonPropertyName("expires_in")]
         public string? ExpiresIn { get; set; }
     }
 

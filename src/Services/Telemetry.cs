@@ -21,7 +21,7 @@ namespace TuneUP.Services
         // Hesabın benzersiz/anonim kimliği (yeniden yüklense de aynı kalmalı)
         public string _anonymousDocId;
 
-        private const string TelemetryUrl = "https://telemetry.example"; 
+        private static readonly string TelemetryUrl = EnvConfig.Get("TELEMETRY_URL") ?? "https://telemetry.example";
         
         // Anonim ID'yi saklamak için registry yolu
         private const string RegistryPath = @"Software\TuneUP";

@@ -1,3 +1,4 @@
+using System;
 using TuneUP.Services;
 using Xunit;
 
@@ -17,6 +18,16 @@ namespace TuneUP.Tests
         {
             Assert.Equal("quoted value", EnvConfig.Get("QUOTED_SETTING"));
             Assert.Equal("plain", EnvConfig.Get("TRAILING_SETTING"));
+        }
+
+        [Fact]
+        public void DotEnvAndEnvironmentValuesWinOverTheBuiltInDefaults()
+        {
+            Assert.Equal("key-from-dotenv", EnvConfig.Get("FIREBASE_API_KEY"));
+
+            Assert.Equal("YOUR_GOOGLE_OAUTH_CLIENT_ID.apps.googleusercontent.com", EnvConfig.Get("GOOGLE_OAUTH_CLIENT_ID"));
+            Environment.SetEnvironmentVariable("GOOGLE_OAUTH_CLIENT_ID", "client-from-environment");
+            Assert.Equal("client-from-environment", EnvConfig.Get("GOOGLE_OAUTH_CLIENT_ID"));
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace TuneUP.Tests
                 "sample_service_url=from-env",
                 "QuotedSetting = \"quoted value\"",
                 "TRAILING_SETTING=plain;",
+                "FirebaseApiKey=key-from-dotenv",
             });
         }
     }
