@@ -141,6 +141,7 @@ namespace TuneUP.Components
         {
             try
             {
+                var outputEncoding = encoding ?? ConsoleEncoding();
                 var startInfo = new ProcessStartInfo(fileName, arguments)
                 {
                     UseShellExecute = false,
@@ -148,8 +149,8 @@ namespace TuneUP.Components
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
-                    StandardOutputEncoding = encoding ?? ConsoleEncoding(),
-                    StandardErrorEncoding = encoding ?? ConsoleEncoding()
+                    StandardOutputEncoding = outputEncoding,
+                    StandardErrorEncoding = outputEncoding
                 };
 
                 using var process = Process.Start(startInfo);
