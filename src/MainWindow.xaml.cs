@@ -343,7 +343,10 @@ namespace TuneUP
             await geneldb.InitializationTask;
             if (geneldb.UpdateAvailable)
             {
-                UpdateNoticeText.Text = string.Format(LocalizationManager.Instance["Notice_UpdateAvailable"], geneldb.lastVersion);
+                void ShowUpdateNotice() => UpdateNoticeText.Text = string.Format(LocalizationManager.Instance["Notice_UpdateAvailable"], geneldb.lastVersion);
+                ShowUpdateNotice();
+                // Formatted again after a language switch, as the window's bound texts are.
+                LocalizationManager.Instance.PropertyChanged += (_, _) => ShowUpdateNotice();
             }
 
             NotificationsText.Text = string.Join("  •  ", geneldb.notifications);

@@ -241,14 +241,14 @@ internal class WindowsMain
                             ExecuteCmd("reg add \"HKEY_LOCAL_MACHINE\\SYSTEM\\Maps\" /v AutoUpdateEnabled /t REG_DWORD /d 1 /f");
                         }
                         break;
-                    // Writes one of two fixed Flags values, 510 on apply and 58 on restore. The
+                    // Writes one of two fixed Flags values, 58 on apply and 510 on restore. The
                     // whole value is replaced, so any other Sticky Keys options the user had set
                     // in it are overwritten.
                     case "sticky":
                         if (yap)
-                            ExecuteCmd("reg add \"HKEY_CURRENT_USER\\Control Panel\\Accessibility\\StickyKeys\" /v Flags /t REG_DWORD /d 510 /f");
-                        else
                             ExecuteCmd("reg add \"HKEY_CURRENT_USER\\Control Panel\\Accessibility\\StickyKeys\" /v Flags /t REG_DWORD /d 58 /f");
+                        else
+                            ExecuteCmd("reg add \"HKEY_CURRENT_USER\\Control Panel\\Accessibility\\StickyKeys\" /v Flags /t REG_DWORD /d 510 /f");
                         break;
                     // Apply writes 1 and restore writes 0 to the single TaskbarEndTask value.
                     case "rightclick":

@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -196,7 +197,7 @@ namespace TuneUP.Pages
                 if (error.Length <= 0)
                 {
                     string cpusource = System.Xml.Linq.XDocument.Load(path).Descendants("CpuScore").First().Value;
-                    if (cpusource != null) double.TryParse(cpusource, out speed);
+                    if (cpusource != null) double.TryParse(cpusource, NumberStyles.Float, CultureInfo.InvariantCulture, out speed);
                 }
                 if (File.Exists(path)) File.Delete(path);
                 // The AES part is left out when no matching line was seen, and FinishRepairProcess
@@ -272,7 +273,7 @@ namespace TuneUP.Pages
                 else
                 {
                     string gpusource = System.Xml.Linq.XDocument.Load(path).Descendants("GraphicsScore").First().Value;
-                    if (gpusource != null) double.TryParse(gpusource, out speed);
+                    if (gpusource != null) double.TryParse(gpusource, NumberStyles.Float, CultureInfo.InvariantCulture, out speed);
                 }
                 if (File.Exists(path)) File.Delete(path);
                 // The speed text is formatted even when the score is 0. A zero score makes
@@ -344,7 +345,7 @@ namespace TuneUP.Pages
                 else
                 {
                     string ramsource = System.Xml.Linq.XDocument.Load(path).Descendants("MemoryScore").First().Value;
-                    if (ramsource != null) double.TryParse(ramsource, out speed);
+                    if (ramsource != null) double.TryParse(ramsource, NumberStyles.Float, CultureInfo.InvariantCulture, out speed);
                 }
                 if (File.Exists(path)) File.Delete(path);
                 return (speed, string.Format(LocalizationManager.Instance["Benchmark_RAM_Speed"], ramspeed));

@@ -633,6 +633,7 @@ namespace TuneUP.Pages
                             psi.Arguments = "/c \"" + cmd + "\"";
                             psi.UseShellExecute = false;
                             psi.CreateNoWindow = true;
+                            exe = "";
                         }
 
                         if (!string.IsNullOrEmpty(exe)) psi.FileName = exe;

@@ -34,6 +34,11 @@ public static class LanguageService
     private static readonly string SettingsPath = Path.Combine(
         SettingsFolder,
         "language.json");
+    /// <summary>
+    /// The UI culture the process started with, read once before ApplyLanguage can overwrite
+    /// CultureInfo.CurrentUICulture, so GetSystemCultureCode keeps seeing the system language.
+    /// </summary>
+    private static readonly CultureInfo StartupUiCulture = CultureInfo.CurrentUICulture;
 
     /// <summary>
     /// Always holds a normalized supported code; it is en until Initialize or ApplyLanguage runs,
@@ -148,13 +153,13 @@ public static class LanguageService
     }
 
     /// <summary>
-    /// Returns a normalized supported code. Example: current UI culture en-US and installed UI
+    /// Returns a normalized supported code. Example: starting UI culture en-US and installed UI
     /// culture tr-TR normalize to en and tr-TR, so tr-TR is returned. If both are en, or the
-    /// current one is not en, the current one wins.
+    /// starting one is not en, the starting one wins. A language applied since does not count.
     /// </summary>
     public static string GetSystemCultureCode()
     {
-        var currentUiCultureCode = NormalizeCultureCode(CultureInfo.CurrentUICulture.Name);
+        var currentUiCultureCode = NormalizeCultureCode(StartupUiCulture.Name);
         var installedUiCultureCode = NormalizeCultureCode(CultureInfo.InstalledUICulture.Name);
 
         // En kapsayicisindan cok kustomize edilmis installed UI kulturu lazim oldugunda,

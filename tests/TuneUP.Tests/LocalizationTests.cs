@@ -57,6 +57,19 @@ namespace TuneUP.Tests
         }
 
         [Fact]
+        public void ResetReturnsToTheStartingLanguageWhateverWasChosen()
+        {
+            LanguageService.ApplyLanguage("tr-TR", persist: true);
+            LanguageService.ResetToSystemLanguage();
+            string afterTurkish = LanguageService.CurrentCultureCode;
+
+            LanguageService.ApplyLanguage("de", persist: true);
+            LanguageService.ResetToSystemLanguage();
+
+            Assert.Equal(afterTurkish, LanguageService.CurrentCultureCode);
+        }
+
+        [Fact]
         public void EveryKeyTheSourcesUseIsInBothResourceFiles()
         {
             var root = new DirectoryInfo(System.AppContext.BaseDirectory);
