@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Windows;
@@ -27,6 +29,8 @@ public partial class App : Application
         _instanceMutex = new Mutex(true, "TuneUPWpfSingleton", out createdNew);
         if (!createdNew)
         {
+            // Lets the running instance take the foreground when the link or the event reaches it.
+            AllowSetForegroundWindow(ASFW_ANY);
             // A TuneUP:// link opened while the program runs goes to the running instance.
             var link = Array.Find(e.Args, arg => arg.StartsWith("TuneUP://", StringComparison.OrdinalIgnoreCase));
             if (link != null) SendAuthLinkToRunningInstance(link);
@@ -116,9 +120,13 @@ public partial class App : Application
             }
         }
 
-        // Single instance enforcement
+        // Single instance enforcement. The running instance is elevated, so the mutex, the auth
+        // pipe and the bring-to-front event grant the current user access: the same user's
+        // non-elevated starts and TuneUP:// links can then open them.
         createdNew = false;
-        _instanceMutex = new Mutex(true, "TuneUPWpfSingleton", out createdNew);
+        var mutexSecurity = new MutexSecurity();
+        mutexSecurity.AddAccessRule(new MutexAccessRule(WindowsIdentity.GetCurrent().User!, MutexRights.FullControl, AccessControlType.Allow));
+        _instanceMutex = MutexAcl.Create(true, "TuneUPWpfSingleton", out createdNew, mutexSecurity);
         if (!createdNew)
         {
             // Another instance running
@@ -141,7 +149,9 @@ public partial class App : Application
         {
             try
             {
-                using var server = new NamedPipeServerStream(AuthPipeName, PipeDirection.In, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                var pipeSecurity = new PipeSecurity();
+                pipeSecurity.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User!, PipeAccessRights.FullControl, AccessControlType.Allow));
+                using var server = NamedPipeServerStreamAcl.Create(AuthPipeName, PipeDirection.In, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
                 await server.WaitForConnectionAsync();
                 using var reader = new StreamReader(server, Encoding.UTF8);
                 string? link = await reader.ReadLineAsync();

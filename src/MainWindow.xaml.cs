@@ -9,6 +9,8 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
@@ -213,6 +215,8 @@ namespace TuneUP
         {
             AccountNameText.Text = user.DisplayName;
             LoginButton.Visibility = Visibility.Collapsed;
+            RegisterButton.Visibility = Visibility.Collapsed;
+            WebLoginButton.Visibility = Visibility.Collapsed;
             LogoutButton.Visibility = Visibility.Visible;
             IsProUser = AuthOverlayControl.IsPaidPlan(user.Plan);
             ApplyProState(IsProUser);
@@ -235,12 +239,20 @@ namespace TuneUP
         {
             AccountNameText.Text = string.Empty;
             LoginButton.Visibility = Visibility.Visible;
+            RegisterButton.Visibility = Visibility.Visible;
+            WebLoginButton.Visibility = Visibility.Visible;
             LogoutButton.Visibility = Visibility.Collapsed;
             IsProUser = false;
             ApplyProState(false);
+            // Reports carry no account again, as before the first sign-in.
+            telemetry.SetUser(null!);
         }
 
         private void Login_Click(object sender, RoutedEventArgs e) => AuthOverlay.ShowLogin();
+
+        private void Register_Click(object sender, RoutedEventArgs e) => AuthOverlay.ShowRegister();
+
+        private void WebLogin_Click(object sender, RoutedEventArgs e) => AuthOverlay.StartWebLogin();
 
         private void Logout_Click(object sender, RoutedEventArgs e)
         {
@@ -277,12 +289,15 @@ namespace TuneUP
 
         /// <summary>
         /// A second instance sets this event before it shuts down; the window then comes forward.
+        /// The event grants the current user access, since that instance may not be elevated.
         /// </summary>
         private void ListenForBringToFront()
         {
             var listener = new Thread(() =>
             {
-                using var signal = new EventWaitHandle(false, EventResetMode.AutoReset, "TuneUP-Bring-Window-To-Front");
+                var security = new EventWaitHandleSecurity();
+                security.AddAccessRule(new EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User!, EventWaitHandleRights.FullControl, AccessControlType.Allow));
+                using var signal = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, "TuneUP-Bring-Window-To-Front", out _, security);
                 while (signal.WaitOne())
                 {
                     signal.Reset();
