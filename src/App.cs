@@ -71,6 +71,11 @@ public partial class App : Application
                     // Task exists - trigger it and exit
                     TriggerTask();
 
+                    // A TuneUP:// link goes to the elevated instance the task starts, through the
+                    // auth pipe that instance opens once it is up.
+                    var taskLink = Array.Find(e.Args, arg => arg.StartsWith("TuneUP://", StringComparison.OrdinalIgnoreCase));
+                    if (taskLink != null) SendAuthLinkToRunningInstance(taskLink, 15000);
+
                     // We exit immediately so no splash shows
                     Environment.Exit(0);
                 }
@@ -158,8 +163,10 @@ public partial class App : Application
                 if (string.IsNullOrWhiteSpace(link)) continue;
                 Application.Current?.Dispatcher.Invoke(() =>
                 {
-                    if (Application.Current?.MainWindow is MainWindow wpf)
+                    if (Application.Current?.MainWindow is MainWindow { IsLoaded: true } wpf)
                         wpf.HandleExternalAuthLink(link);
+                    else
+                        PendingAuthLink = link; // the window takes it once it has loaded
                 });
             }
             catch
@@ -169,12 +176,12 @@ public partial class App : Application
         }
     }
 
-    private static void SendAuthLinkToRunningInstance(string link)
+    private static void SendAuthLinkToRunningInstance(string link, int timeoutMilliseconds = 1500)
     {
         try
         {
             using var client = new NamedPipeClientStream(".", AuthPipeName, PipeDirection.Out);
-            client.Connect(1500);
+            client.Connect(timeoutMilliseconds);
             using var writer = new StreamWriter(client, Encoding.UTF8) { AutoFlush = true };
             writer.WriteLine(link);
         }
@@ -263,9 +270,12 @@ public partial class App : Application
             if (task != null)
             {
 
-                // Check if task settings are correctly configured
+                // Check if task settings are correctly configured, elevated and starting this executable
                 if (!task.Definition.Settings.DisallowStartIfOnBatteries &&
-                    task.Definition.Principal.LogonType == TaskLogonType.InteractiveToken)
+                    task.Definition.Principal.LogonType == TaskLogonType.InteractiveToken &&
+                    task.Definition.Principal.RunLevel == TaskRunLevel.Highest &&
+                    task.Definition.Actions.Count == 1 && task.Definition.Actions[0] is ExecAction action &&
+                    string.Equals(action.Path, Environment.ProcessPath, StringComparison.OrdinalIgnoreCase))
                 {
 
                     return; // Task is correctly configured

@@ -2,7 +2,7 @@
  * Fetches two Firestore documents over REST as soon as an instance is constructed. One is an app
  * document holding the latest version string and a list of notices; the other is a blacklist
  * document holding app names. Results land in the public properties as the fetch proceeds, so they
- * stay empty or unset until InitializationTask completes. Each document is parsed from Firestore's
+ * stay empty, or at the current version, until InitializationTask completes. Each document is parsed from Firestore's
  * typed-value JSON, where a string sits under stringValue and a list under arrayValue.values.
  */
 using System;
@@ -49,6 +49,8 @@ namespace TuneUP
             // Both collections exist before the fetch starts, because GetDataAsync adds to them
             // rather than replacing them.
             _currentVersion = Telemetry.currentVersion;
+            // Until the app document says otherwise, the latest version is the current one.
+            lastVersion = _currentVersion;
 
             // Start the async process
             InitializationTask = GetDataAsync();

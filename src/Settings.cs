@@ -96,7 +96,7 @@ namespace TuneUP
 
         public async Task LoadSettings()
         {
-           
+            bool fileLoaded = false;
             try
             {
                 if (File.Exists(_filePath))
@@ -117,12 +117,15 @@ namespace TuneUP
                     }
                     
                     settings = loadedSettings;
+                    fileLoaded = true;
                 }
                 else
                 {
-                    // On first run the defaults are written and reconciled by SaveSettings, which
-                    // is awaited on a pool thread before the checks below.
+                    // On first run the defaults are written and reconciled by SaveSettings alone:
+                    // its task work still runs unawaited, so the checks below would register the
+                    // tasks and start the helper a second time.
                     await Task.Run(() => SaveSettings().Wait());
+                    return;
                 }
 
                 
@@ -157,9 +160,11 @@ namespace TuneUP
             }
             catch
             {
-                // Any failure, such as malformed JSON or no access to the scheduler, leaves the
-                // all-true defaults in memory without writing them.
-                settings = new SettingsObject { kucult = true, runatstartup = true ,smart=true } ;
+                // A file that cannot be read, such as malformed JSON, leaves the all-true defaults
+                // in memory without writing them; preferences read from the file stay when only
+                // the scheduler fails.
+                if (!fileLoaded)
+                    settings = new SettingsObject { kucult = true, runatstartup = true ,smart=true } ;
             }
         }
 
@@ -327,7 +332,7 @@ namespace TuneUP
                 CreateNoWindow = true
             };
 
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
         }
 
         const string ExitSignalName = @"TuneUP-SmartUP-Exit-Signal";

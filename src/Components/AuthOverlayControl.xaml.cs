@@ -1544,6 +1544,8 @@ namespace TuneUP.Components
             var query = context.Request.QueryString;
             var code = query["code"];
             var error = query["error"];
+            // The page says what the app does with the answer: a denied or empty one is no login.
+            var succeeded = string.IsNullOrWhiteSpace(error) && !string.IsNullOrWhiteSpace(code);
             var responseHtml = "<!doctype html><html><head><meta charset=\"utf-8\" />" +
                                "<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\" />" +
                                "<title>TuneUP</title>" +
@@ -1557,7 +1559,7 @@ namespace TuneUP.Components
                                "</style></head>" +
                                "<body><div class=\"wrap\"><div class=\"card\">" +
                                "<img class=\"logo\" alt=\"TuneUP\" src=\"data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAHwAAAAeCAYAAADuInrvAAAACXBIWXMAAAsTAAALEwEAmpwYAAAAAXNSR0IArs4c6QAAAARnQU1BAACxjwv8YQUAAAY+SURBVHgB7VpNUhtHFH4jyZVUsbBYAMUqwzIVA+IEGZ3A1gkQJ0CcAHECwwmsnAD7BEgnkAhOsmSyIoUXyJWyF9bP5H09r2EYzbRmpBEolr6qx6Ce/nnd76/79RCF4Hleg+knWuL7Bgu5yHTh+VgK/DtFAX8gbH5cMJVoif8Xbto25V8U1f9fei5t7XVN1a0YYZ8yRTXsWpZ1hn+43Rt+7DKdcZlxkDC4LcZ6zfSB23ZC76oyzvtAGXjcZ3KET5vJFWowtbi+SynAfTrCg+4v2Od74c2N7eD26pAsKka+W9s+GSm7axepXzgkI1NYc6vFUnk98m7oXdLGjr8mn64c/nusePdGeOD19Jo0eHFGmz+74W4g8DYlt2yXF2FL8eZ57/hRZbK57G9KARGqas9tfwu9u5BxDuR3jfzJYWKuEMlvzTfKjoJKYhjblrEdKepKe620JekbaDCdRAr+9uM192ZTFNa3rZEyZYmFa4pnzCUrV6H1Vx369McxecP6SB2LyoS18O55N2MwPKHN3XqwKMcES7WF9II5gbIgOfQ0sPEHG0h+vGVqYmwoG1NZaI/LoHx1qX/O9fdNnYpXgoI7gT5X0Veg39XA+yrThSjJ7ABhDwdlJWxg7ZcTFn59tB57Yi+FDPK5Y/ZEbbpu33uBHKxTEz1ouRssD9V5Cti8yHXy3XiNx60wtcKVYHlMcJ8HUnQq7n8E4sLP5WdFhNuKqotyvOd/j8hXptkJXQt7c899VB4n9PQo0UpBz1tZ+DwCQoMbr+s9gwlcp0G+paPdSJwMuHGgnMT1S7/Yy0CZgu2zg8fxNkrYGhD6wDug6eHQP5cIjXMtcG29SaEVoxbxDspjk69AHUoBUSaQI14iKzTpaz9e2BqbOw3mAuErYmPMewtLhZ7xc8qxe2fXPq8CB+ppKstJoclUjMgjIHanVaAgjuR5TNmAd9H9A/qRFRubuUCMvQfKNQ16XXZTsHRf6GqDx8q3/mqLTwQc+7f3uL8tFr7JcxXZte8XaH5xSenhytNmUvsN2ahhQRO58ShAmbifJvlWXkx7DI2A82jHvqIUtXz/27Sj1zF/I+QZfE9R4SNb/MaOy+fWwtO6XoEbUbYrz4kFLtD82PScwEbOHAbivZjllebZwrOCLU/cEUxjmdrtQoEmUcZs8K1n9nxr200+isW8tOx5juFZY1o3HE7QPA9WfrhLUCuWx0WwcD35yoRhYr4wUGnp+HzIzV82Ub8Y87b7XBb+kp4O2gX+Sk+Fuz9HbxsLBZuywHBYM77P9auGt51pBB7MPaeFLU+XZg+9WXtDWcLy4r1FL1IohosTL43ncejmsh755ub3Kh/Njk3jxLl05JPHpVEv7xngmyVKB734M0/Vho5UyJ03KSXkaAeBfZDsGyPHQhrGKBFf+NxelVRSJMeGMeT5GnPguXShRuXIP+5T3jtlF/+Z8tbL8WMwBoOzsIXrgZO4P1gOrLwal7+OgtyU2UzNtFeaU0AfVd6m4RWQtCwucBwKHu0K38alfB0WQJ0GfNVsEgTO1V96aQ2G1E0d+ibr3dgx/PoNHOfCAtdWWxu3MJJ8gLaj3jklYdFfPO1yTumJIFaN8RB+LpIKXfjFdS2etUcKurrXZbeewRw4dTvmo4WpAaUaDJTSPxK4LAzup21KdkMELYdXcOTzKDt+TJWH1ouHnPYEWj05eDykRzE3CL2d4Cq1So/5HbXoglrEKXb+LOyN7UnTvUnRVffskqyJiuHYcGAXjfh0zRPvUOBcJ9eG+n/Exwo9fFCA+nB7aKPjMxIVJXq4Sz+dIqc9FXhchB+kLOvkJ2LwbJLP72fy5w1edToW867F3tjByu/aZerl2eVbVUoF9g7r20c0SwQ/qhBY8XWVhgc/AfIbMAz1Dyl+194k31JaZORRffHixI0zpq26UpX2LUM9m/zQogUbhg5XyT/fwg45b5nmr9HkUFCntZ34dTB/HdNUUjPHbL5sYf6/9s/C4SL1oo6DLCbOobYUYV/gZnDhMBPI93XgV1t0Z6oPPSCsF/ld8qwS6RCH2A/6lzdnSeK1UeC8+VrfOVB1KM+XMMqDCu8Yhz2yQZkyF/gSGSCJwCfEIuXSl6ClwBcOS4EvGJYCXzAsBb5g+A9HoaDgfGX6xgAAAABJRU5ErkJggg==\" />" +
-                               "<div class=\"title\">Giriş Başarılı</div>" +
+                               "<div class=\"title\">" + (succeeded ? "Giriş Başarılı" : "Giriş Başarısız") + "</div>" +
                                "<p class=\"desc\">Uygulamaya geri dönebilirsiniz.</p>" +
                                "<div class=\"hint\">Bu pencereyi kapatabilirsiniz.</div>" +
                                "</div></div></body></html>";
@@ -2388,6 +2390,12 @@ namespace TuneUP.Components
             {
                 _pendingLogin.Remember = true;
                 _pendingLogin.TrustedDeviceUntilUtc = DateTime.UtcNow.Add(TrustedDeviceDuration);
+            }
+            else if (_pendingLogin != null)
+            {
+                // Not ticked: an expired trust, so CompleteLoginAsync grants none and the next
+                // auto-login asks for the code again.
+                _pendingLogin.TrustedDeviceUntilUtc = DateTime.MinValue;
             }
 
             if (_pendingLogin != null)

@@ -75,7 +75,7 @@ namespace TuneUP.Components
 
             try
             {
-                Process process = new();
+                using Process process = new();
                 process.StartInfo.FileName = "cmd.exe";
                 process.StartInfo.Arguments = "/c " + cmd;
 

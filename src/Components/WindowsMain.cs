@@ -284,8 +284,8 @@ internal class WindowsMain
                         }
                         break;
                     // Apply creates the InprocServer32 subkey with an empty default value (/ve
-                    // with no data), and restore deletes that key. Either way, Explorer is killed
-                    // and relaunched so that it reads the key again.
+                    // with no data), and restore deletes the CLSID key that holds it. Either way,
+                    // Explorer is killed and relaunched so that it reads the key again.
                     case "rightclassic":
                         if (yap)
                         {
@@ -306,7 +306,7 @@ internal class WindowsMain
                         }
                         else
                         {
-                            ExecuteCmd("reg delete \"HKEY_CURRENT_USER\\Software\\Classes\\CLSID\\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}\\InprocServer32\" /ve /f");
+                            ExecuteCmd("reg delete \"HKEY_CURRENT_USER\\Software\\Classes\\CLSID\\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}\" /f");
 
                             ExecuteCmd("taskkill /F /IM explorer.exe");
                             Thread.Sleep(1000);
@@ -377,9 +377,8 @@ internal class WindowsMain
 
                             ExecuteCmd("reg add \"HKEY_CURRENT_USER\\Control Panel\\Desktop\" /v MenuShowDelay /t REG_SZ /d 100 /f");
 
-                            // reg delete without /v removes the SnapAssist subkey itself, together
-                            // with every value under it.
-                            ExecuteCmd("reg delete \"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced\\SnapAssist\" /f");
+                            // SnapAssist is a value under Advanced, the one that restore sets to 1.
+                            ExecuteCmd("reg add \"HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced\" /v SnapAssist /t REG_DWORD /d 0 /f");
                         }
                         else
                         {
@@ -399,8 +398,8 @@ internal class WindowsMain
                         }
                         else
                         {
-                            ExecuteCmd("reg add \"HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Desktop\\NameSpace\\{e88865ea-0e1c-4e20-9aa6-edcd0212c87c}\" /f /ve /t REG_SZ /d \\\"{e88865ea-0e1c-4e20-9aa6-edcd0212c87c}\\");
-                            ExecuteCmd("reg add \"HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Desktop\\NameSpace\\{f874310e-b6b7-47dc-bc84-b9e6b38f5903}\" /f /ve /t REG_SZ /d \\\"CLSID_MSGraphHomeFolder\\");
+                            ExecuteCmd("reg add \"HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Desktop\\NameSpace\\{e88865ea-0e1c-4e20-9aa6-edcd0212c87c}\" /f /ve /t REG_SZ /d \"{e88865ea-0e1c-4e20-9aa6-edcd0212c87c}\"");
+                            ExecuteCmd("reg add \"HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Desktop\\NameSpace\\{f874310e-b6b7-47dc-bc84-b9e6b38f5903}\" /f /ve /t REG_SZ /d \"CLSID_MSGraphHomeFolder\"");
                             ExecuteCmd("reg delete \"HKEY_CURRENT_USER\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Explorer\\Advanced\" /f /v LaunchTo");
                         }
                         break;
@@ -410,12 +409,14 @@ internal class WindowsMain
                     // directories themselves in place.
                     case "recent":
                         if (yap)
-                            ExecuteCmd("del /q/f/s %appdata%\\Microsoft\\Windows\\Recent");
+                            ExecuteCmd("del /q/f/s \"%appdata%\\Microsoft\\Windows\\Recent\"");
                         break;
                     // Each sc config changes only the stored start type, not whether the service
                     // is running now, so the change takes effect on the next service start or
                     // boot. sc requires the space after start=. If a service is not present on the
-                    // machine, that call fails and is ignored, and the list carries on.
+                    // machine, that call fails and is ignored, and the list carries on. sc takes
+                    // no wildcards: cbdhsvc is the clipboard's template service, whose start type
+                    // the per-user cbdhsvc_* instances take when they are made at sign-in.
                     case "services":
                         if (yap)
                         {
@@ -437,7 +438,7 @@ internal class WindowsMain
                             ExecuteCmd("sc config UsoSvc start= demand");
                             ExecuteCmd("sc config WSearch start= delayed-auto");
                             ExecuteCmd("sc config WpnService start= demand");
-                            ExecuteCmd("sc config cbdhsvc_* start= demand");
+                            ExecuteCmd("sc config cbdhsvc start= demand");
                             ExecuteCmd("sc config edgeupdate start= demand");
                             ExecuteCmd("sc config sppsvc start= delayed-auto");
                             ExecuteCmd("sc config vm3dservice start= demand");
@@ -467,7 +468,7 @@ internal class WindowsMain
                             ExecuteCmd("sc config UsoSvc start= auto");
                             ExecuteCmd("sc config WSearch start= auto");
                             ExecuteCmd("sc config WpnService start= auto");
-                            ExecuteCmd("sc config cbdhsvc_* start= auto");
+                            ExecuteCmd("sc config cbdhsvc start= auto");
                             ExecuteCmd("sc config edgeupdate start= auto");
                             ExecuteCmd("sc config sppsvc start= auto");
                             ExecuteCmd("sc config vm3dservice start= auto");

@@ -56,7 +56,15 @@ namespace TuneUP.Services
             {
                 // If another process holds the mutex for more than five seconds, these bytes are
                 // dropped rather than blocking the caller.
-                entered = mutex.WaitOne(TimeSpan.FromSeconds(5));
+                try
+                {
+                    entered = mutex.WaitOne(TimeSpan.FromSeconds(5));
+                }
+                catch (System.Threading.AbandonedMutexException)
+                {
+                    // A holder that ended without releasing hands the mutex over to this thread.
+                    entered = true;
+                }
                 if (!entered)
                 {
                     return;

@@ -81,15 +81,15 @@ namespace TuneUP.Services
                 var key = trimmed[..sepIndex].Trim();
                 var value = trimmed[(sepIndex + 1)..].Trim();
                 // For example, API_KEY = "abc" gives key API_KEY and value abc, and FOO=bar; gives
-                // bar once the trailing semicolon is removed.
+                // bar once the trailing semicolon is removed; that goes first, so "abc"; gives abc.
+                if (value.EndsWith(";", StringComparison.Ordinal))
+                {
+                    value = value[..^1].Trim();
+                }
                 if (value.Length >= 2 && value.StartsWith("\"", StringComparison.Ordinal)
                     && value.EndsWith("\"", StringComparison.Ordinal))
                 {
                     value = value[1..^1];
-                }
-                if (value.EndsWith(";", StringComparison.Ordinal))
-                {
-                    value = value[..^1].Trim();
                 }
 
                 var normalizedKey = NormalizeKey(key);

@@ -176,8 +176,8 @@ public static class LanguageService
     /// <summary>
     /// Resolves in three steps, each taking the first hit in list order, and falls back to en. An
     /// exact match turns DE-at into de-AT. A prefix of the culture name turns en-GB into en and
-    /// sr-Latn-RS into sr. A code starting with the two-letter language turns tr into tr-TR. A
-    /// culture with no match, such as ja-JP, gives en.
+    /// sr-Latn-RS into sr. A code starting with the two-letter language turns tr into tr-TR, and
+    /// nb-NO into no. A culture with no match, such as ja-JP, gives en.
     /// </summary>
     private static string NormalizeCultureCode(string cultureCode)
     {
@@ -206,8 +206,10 @@ public static class LanguageService
                 return regionalMatch.Code;
             }
 
+            // Norwegian Bokmal (nb) is the Norwegian that the no entry stands for.
+            var twoLetterName = culture.TwoLetterISOLanguageName == "nb" ? "no" : culture.TwoLetterISOLanguageName;
             var twoLetterMatch = SupportedLanguages.FirstOrDefault(language =>
-                language.Code.StartsWith(culture.TwoLetterISOLanguageName, StringComparison.OrdinalIgnoreCase));
+                language.Code.StartsWith(twoLetterName, StringComparison.OrdinalIgnoreCase));
             if (twoLetterMatch is not null)
             {
                 return twoLetterMatch.Code;

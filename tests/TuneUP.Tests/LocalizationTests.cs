@@ -24,6 +24,9 @@ namespace TuneUP.Tests
             LanguageService.ApplyLanguage("de-DE", persist: false);
             Assert.Equal("de", LanguageService.CurrentCultureCode);
             Assert.Equal("OK", Text("Common_OK"));
+
+            LanguageService.ApplyLanguage("nb-NO", persist: false);
+            Assert.Equal("no", LanguageService.CurrentCultureCode);
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace TuneUP.Tests
     public class SettingsTests
     {
         [Fact]
-        public async Task ASavedTweakSwitchLandsInSettingsJsonUnderItsName()
+        public async Task ASavedTweakSwitchLandsInSettingsJsonAndComesBackOnTheNextLoad()
         {
             var settings = new Settings();
             await settings.LoadSettingsTask;
@@ -22,6 +22,12 @@ namespace TuneUP.Tests
             Assert.True(tweaks.GetProperty("telemetry").GetBoolean());
             Assert.False(tweaks.GetProperty("bing").GetBoolean());
             Assert.True(doc.RootElement.TryGetProperty("cleaning", out _));
+
+            // Read back on the next start; the task scheduler is not there, and that must not
+            // cost the saved preferences.
+            var reloaded = new Settings();
+            await reloaded.LoadSettingsTask;
+            Assert.True(reloaded.settings.tweaks["telemetry"]);
         }
     }
 }

@@ -48,6 +48,20 @@ namespace TuneUP.Tests
         }
 
         [Fact]
+        public void ACommandWithAQuotedProgramPathStartsThatProgramWithItsArguments()
+        {
+            Directory.CreateDirectory(Path.Combine(_root, "My Tools"));
+            string program = Write(Path.Combine("My Tools", "echo args.sh"), "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/out.txt\"\n");
+            File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            string output = Path.Combine(_root, "My Tools", "out.txt");
+
+            TemizlikMain.ExecuteCmd($"\"{program}\" first second");
+
+            for (int i = 0; i < 100 && !File.Exists(output); i++) System.Threading.Thread.Sleep(50);
+            Assert.Equal("first second", File.ReadAllText(output).Trim());
+        }
+
+        [Fact]
         public void SearchInAMissingFolderThrowsForThePageToReport()
         {
             Assert.ThrowsAny<IOException>(() => FileFinder.Search(Path.Combine(_root, "missing"), "*"));
