@@ -448,8 +448,8 @@ namespace TuneUP.Pages
                 // Lokalizasyon süslenmeleri
                 string extraInfo = string.Format(
                     LocalizationManager.Instance["Benchmark_Disk_Speed_Format"],
-                    readSpeed2 + (readSpeed2 / 100.0 * 7.0),
-                    writeSpeed1 + (writeSpeed1 / 100.0 * 7.0)
+                    readSpeed2,
+                    writeSpeed1
                 );
 
                 return (score, extraInfo);

@@ -1073,8 +1073,10 @@ namespace TuneUP.Pages
                     {
                         DateTime startTime = DateTime.UtcNow;
                         // The AI byte count is stored as soon as it arrives, so the clean step can
-                        // credit it.
-                        long yapayzekeylan = await TemizlikMain.AITara();
+                        // credit it. A failing scan counts as nothing found, as a manual one does,
+                        // so the ring still completes.
+                        long yapayzekeylan = 0;
+                        try { yapayzekeylan = await TemizlikMain.AITara(); } catch { }
                         _lastScanTotalBytes = yapayzekeylan;
                         double elapsed = (DateTime.UtcNow - startTime).TotalMilliseconds;
                         // Short runs are padded: a scan that took 400 ms waits another 1100 ms, so
@@ -1126,7 +1128,8 @@ namespace TuneUP.Pages
                     _ = Task.Run(async () =>
                     {
                         DateTime startTime = DateTime.UtcNow;
-                        await TemizlikMain.AITemizle();
+                        // A failing clean still ends the run, as a faulted manual clean does.
+                        try { await TemizlikMain.AITemizle(); } catch { }
                         // Captured before zeroing so the log entry still has the figure.
                         var cleanedBytes = _lastScanTotalBytes;
                         CleanupStats.AddCleanedBytes(_lastScanTotalBytes);

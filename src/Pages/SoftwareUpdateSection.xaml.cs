@@ -363,6 +363,8 @@ namespace TuneUP.Pages
             catch
             {
                 // Ağ / winget hatası — UI'ı koru
+                // The empty list would read as up to date, so the failure is said.
+                System.Windows.MessageBox.Show(LocalizationManager.Instance["Error_OperationFailed"], LocalizationManager.Instance["Common_Error_Title"], System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
             }
             finally
             {

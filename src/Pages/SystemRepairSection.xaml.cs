@@ -219,9 +219,9 @@ namespace TuneUP.Pages
             }, QuickFixStatusText, QuickFixProgressFill);
 
             var result = await Task.Run(async () => await HealthMain.SfcScan2());
-            // SfcScan2 results of 0 and 1 both count as success; any other value is shown as an
-            // error.
-            bool success = result <= 1;
+            // SfcScan2 results of 0 and 1 both count as success; any other value, negative ones
+            // included, is shown as an error.
+            bool success = result is 0 or 1;
             _quickFixStatusToken?.Cancel();
             _quickFixStatusToken = null;
             CompleteRepairProcess(QuickFixButton, QuickFixStatusText, success ? GetCompletedStatusText() : GetErrorStatusText(), QuickFixProgressFill, success);
@@ -270,7 +270,10 @@ namespace TuneUP.Pages
                         lastStatus = status;
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
-                            UpdateRepairStatus(statusText, progressFill, status);
+                            // A push queued just before the handler cancelled must not overwrite
+                            // the final state it showed.
+                            if (!token.IsCancellationRequested)
+                                UpdateRepairStatus(statusText, progressFill, status);
                         }));
                     }
 

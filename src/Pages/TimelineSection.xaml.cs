@@ -1282,7 +1282,8 @@ public partial class TimelineSection : UserControl
                 }
 
                 // Every row but the last gets a bar below the dot. Its top margin of 14 matches
-                // where the dot ends: the dot's top margin of 6 plus its height of 8.
+                // where the dot ends: the dot's top margin of 6 plus its height of 8. Having no
+                // height of its own, it stretches from there to the row's bottom.
                 if (!isLast)
                 {
                     Rectangle lowerBar = new Rectangle
@@ -1290,7 +1291,7 @@ public partial class TimelineSection : UserControl
                         Width = 1.5,
                         Fill = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#3300EAD3")),
                         HorizontalAlignment = HorizontalAlignment.Center,
-                        VerticalAlignment = VerticalAlignment.Bottom,
+                        VerticalAlignment = VerticalAlignment.Stretch,
                         Margin = new Thickness(0, 14, 0, 0)
                     };
                     timelineGauge.Children.Add(lowerBar);

@@ -102,7 +102,8 @@ namespace TuneUP.Pages
                     return;
                 }
 
-                ApplySearchPlaceholder();
+                // Only a shown placeholder is swapped for the new language's; a typed query stays.
+                if (UninstallerSearchBox?.Foreground == SearchPlaceholderBrush) ApplySearchPlaceholder();
                 RefreshCountTexts();
             };
             
@@ -472,8 +473,8 @@ namespace TuneUP.Pages
 
         /// <summary>
         /// Uninstall button handler. For each selected app it runs the uninstaller, waits for it to
-        /// exit, then removes the app's shortcuts and its uninstall registry entry, and finally
-        /// rescans.
+        /// exit and for the app to be gone, then removes the app's shortcuts and its uninstall
+        /// registry entry, and finally rescans.
         /// </summary>
         private async void Button_Click(object sender, RoutedEventArgs e)
         {
@@ -506,19 +507,30 @@ namespace TuneUP.Pages
 
             try
             {
+                var notRemoved = new List<string>();
                 // Apps are handled one after another, so only one uninstaller runs at a time.
                 foreach (var app in selectedApps)
                 {
-                    // 1. Uninstaller'ı başlat ve bitmesini bekle
-                    await RunUninstallerAndWaitAsync(app);
+                    // Found before the uninstaller removes the folder it is read from.
+                    var installDir = GetInstallDirectory(app);
 
-                    // A short pause after the uninstaller process exits. The boolean from
-                    // RunUninstallerAndWaitAsync is not checked, so the steps below run even if
-                    // the uninstaller could not be started.
+                    // 1. Uninstaller'ı başlat ve bitmesini bekle
+                    bool started = await RunUninstallerAndWaitAsync(app);
+
+                    // A short pause after the uninstaller process exits.
                     await System.Threading.Tasks.Task.Delay(500);
 
+                    // An uninstaller that could not start (a declined elevation prompt) removed
+                    // nothing. One that handed over to a process of its own has exited already, so
+                    // the app counts as removed only once its uninstall entry or its folder is
+                    // gone; until then its shortcuts and entry stay.
+                    if (!started || !await WaitForRegistryKeyOrDirectoryDeletionAsync(app, installDir))
+                    {
+                        notRemoved.Add(app.Name);
+                        continue;
+                    }
+
                     // 3. Kısayolları sil
-                    var installDir = GetInstallDirectory(app);
                     // Removes shortcuts that match the app's name or point into its folder. The
                     // install folder itself is left alone on this path.
                     DeleteShortcuts(app, installDir);
@@ -532,7 +544,10 @@ namespace TuneUP.Pages
                     TimelineHistory.AddEntry("Clean", tr, en);
                 }
 
-                MessageBox.Show(LocalizationManager.Instance["Uninstaller_Success_Message"], LocalizationManager.Instance["Common_Info"], MessageBoxButton.OK, MessageBoxImage.Information);
+                if (notRemoved.Count == 0)
+                    MessageBox.Show(LocalizationManager.Instance["Uninstaller_Success_Message"], LocalizationManager.Instance["Common_Info"], MessageBoxButton.OK, MessageBoxImage.Information);
+                else
+                    MessageBox.Show(string.Format(LocalizationManager.Instance["Uninstaller_NotRemoved_Message"], string.Join(", ", notRemoved)), LocalizationManager.Instance["Common_Warning"], MessageBoxButton.OK, MessageBoxImage.Warning);
                 // Rescans so the removed apps disappear from the list.
                 LoadInstalledApps();
             }
@@ -875,9 +890,10 @@ namespace TuneUP.Pages
         }
 
         /// <summary>
-        /// Returns false for blank input, for exact matches of drive roots and key system or
-        /// profile folders, for paths of ten characters or fewer, and for any error. Everything
-        /// else returns true. Both folder deletion and size walks depend on this check.
+        /// Returns false for blank input, for exact matches of drive roots, key system or profile
+        /// folders and the shared AppData and ProgramData folders, for paths of ten characters or
+        /// fewer, and for any error. Everything else returns true. Both folder deletion and size
+        /// walks depend on this check.
         /// </summary>
         private static bool IsSafeToDelete(string path)
         {
@@ -901,7 +917,12 @@ namespace TuneUP.Pages
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles),
                     Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFilesX86),
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
-                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "..") // C:\Users
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".."), // C:\Users
+                    // Shared data folders that an install location or uninstaller may sit in
+                    Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "..") // AppData
                 };
 
                 // Only exact matches are rejected. "C:\Program Files" returns false, but
@@ -962,11 +983,10 @@ namespace TuneUP.Pages
                             try
                             {
                                 var fileName = Path.GetFileNameWithoutExtension(lnkPath);
-                                // The match works both ways. For app "Foo Editor", both "Foo
-                                // Editor Beta.lnk" and "Foo.lnk" match. A shortcut with an empty
-                                // name matches every app.
-                                if (fileName.Contains(app.Name, StringComparison.OrdinalIgnoreCase) || 
-                                    app.Name.Contains(fileName, StringComparison.OrdinalIgnoreCase))
+                                // The name must be the app's, as IsFolderNameMatch compares it: for
+                                // app "Foo Editor", "Foo Editor.lnk" and "FooEditor.lnk" match, but
+                                // another app's "Foo.lnk" or "Foo Editor Tools.lnk" does not.
+                                if (IsFolderNameMatch(fileName, app.Name))
                                 {
                                     File.Delete(lnkPath);
                                 }
@@ -1001,10 +1021,9 @@ namespace TuneUP.Pages
                         foreach (var dir in Directory.GetDirectories(smPath))
                         {
                             var dirName = Path.GetFileName(dir);
-                            // Contains-matching. For app "Foo", a folder named "Foo Tools" is also
-                            // deleted, recursively.
-                            if (string.Equals(dirName, app.Name, StringComparison.OrdinalIgnoreCase) ||
-                                dirName.Contains(app.Name, StringComparison.OrdinalIgnoreCase))
+                            // Matched as the AppData folders are. For app "Foo", a folder named
+                            // "Foo Tools" belongs to another product and stays.
+                            if (IsFolderNameMatch(dirName, app.Name))
                             {
                                 // An exception here is caught only by the outer block. It stops
                                 // the remaining Programs folders from being checked.
@@ -1099,25 +1118,30 @@ namespace TuneUP.Pages
                                     "Microsoft", "Windows", "Classes", "Clients", "RegisteredApplications", "Policies"
                                 };
 
-                                // Names of two characters or fewer are not searched either.
+                                // Names of two characters or fewer are not searched either. A
+                                // key this process may not write is passed over, not the rest.
                                 if (!extraKeys.Contains(subKeyName) && subKeyName.Length > 2)
                                 {
-                                    using var connectedKey = softwareKey.OpenSubKey(subKeyName, true);
-                                    if (connectedKey != null)
+                                    try
                                     {
-                                        var subNames = connectedKey.GetSubKeyNames();
-                                        foreach (var sub in subNames)
+                                        using var connectedKey = softwareKey.OpenSubKey(subKeyName, true);
+                                        if (connectedKey != null)
                                         {
-                                            if (IsFolderNameMatch(sub, app.Name))
+                                            var subNames = connectedKey.GetSubKeyNames();
+                                            foreach (var sub in subNames)
                                             {
-                                                try
+                                                if (IsFolderNameMatch(sub, app.Name))
                                                 {
-                                                    connectedKey.DeleteSubKeyTree(sub, throwOnMissingSubKey: false);
+                                                    try
+                                                    {
+                                                        connectedKey.DeleteSubKeyTree(sub, throwOnMissingSubKey: false);
+                                                    }
+                                                    catch { /* Suppress */ }
                                                 }
-                                                catch { /* Suppress */ }
                                             }
                                         }
                                     }
+                                    catch { /* Suppress */ }
                                 }
                             }
                         }
