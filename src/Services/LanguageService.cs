@@ -33,7 +33,7 @@ public static class LanguageService
         "TuneUP");
     private static readonly string SettingsPath = Path.Combine(
         SettingsFolder,
-        "language.json");
+        SettingsFileName);
     /// <summary>
     /// The UI culture the process started with, read once before ApplyLanguage can overwrite
     /// CultureInfo.CurrentUICulture, so GetSystemCultureCode keeps seeing the system language.
@@ -44,7 +44,7 @@ public static class LanguageService
     /// Always holds a normalized supported code; it is en until Initialize or ApplyLanguage runs,
     /// and LocalizationManager reads it on every lookup.
     /// </summary>
-    public static string CurrentCultureCode { get; private set; } = "en";
+    public static string CurrentCultureCode { get; private set; } = DefaultCultureCode;
 
     /// <summary>
     /// Order matters: NormalizeCultureCode takes the first entry whose code prefixes the culture
