@@ -533,7 +533,7 @@ namespace TuneUP.Pages
             button.Width = RepairButtonExpandedWidth;
             
             // Çalışıyor animasyonu için X ekseninde 832'ye alınıyor, Canvas.Right yerine Left kullanılıyor.
-            Canvas.SetLeft(button, 832);
+            Canvas.SetLeft(button, RepairButtonRightEdge - RepairButtonExpandedWidth);
             
             button.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#4000EAD3"));
             button.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#40D9D9D9"));
@@ -655,7 +655,7 @@ namespace TuneUP.Pages
             button.Width = RepairButtonDefaultWidth;
             
             // Eski sınıf özelliğindeki X ekseni baz alınarak (892 + 80 = 972) koordinat
-            Canvas.SetLeft(button, 892);
+            Canvas.SetLeft(button, RepairButtonRightEdge - RepairButtonDefaultWidth);
             
             button.Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#40D9D9D9"));
             button.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#40D9D9D9"));
