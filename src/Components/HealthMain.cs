@@ -26,7 +26,7 @@ namespace TuneUP.Components
         /// Quick Fix: 0 = no integrity violations, 1 = violations found and repaired, 2 = could not
         /// repair or could not run. sfc writes UTF-16 to a redirected output.
         /// </summary>
-        public static async Task<int> SfcScan2()
+        public static async Task<int> SfcScan()
         {
             var (exitCode, output) = await RunToolAsync("sfc.exe", "/scannow", Encoding.Unicode, status => SystemRepairSection.labelsfctext = status);
             return MapSfcResult(exitCode, output);

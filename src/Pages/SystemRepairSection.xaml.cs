@@ -218,8 +218,8 @@ namespace TuneUP.Pages
                 return $"{cleanText} %{dynamicPercent}";
             }, QuickFixStatusText, QuickFixProgressFill);
 
-            var result = await Task.Run(async () => await HealthMain.SfcScan2());
-            // SfcScan2 results of 0 and 1 both count as success; any other value, negative ones
+            var result = await Task.Run(async () => await HealthMain.SfcScan());
+            // SfcScan results of 0 and 1 both count as success; any other value, negative ones
             // included, is shown as an error.
             bool success = result is 0 or 1;
             _quickFixStatusToken?.Cancel();

@@ -40,7 +40,7 @@ namespace TuneUP.Tests
         public async Task ToolsThatCannotStartCountAsFailedWithoutThrowing()
         {
             // None of the Windows tools exists on this machine.
-            Assert.Equal(2, await HealthMain.SfcScan2());
+            Assert.Equal(2, await HealthMain.SfcScan());
             Assert.True(await HealthMain.DismScan() > 0);
             Assert.NotEqual(0, await HealthMain.DismRestore());
             Assert.NotEqual(0, await HealthMain.DefragTrim());
