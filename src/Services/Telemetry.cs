@@ -48,7 +48,7 @@ namespace TuneUP.Services
         public string systemDir { get; private set; }
 
         public Task TelemetryTask;
-        private Task TelemetryTask2;
+        private Task AnonymousIdSyncTask;
         public bool kucultebilir { get; private set; } = true;
 
         private static readonly HttpClient _httpClient = new HttpClient();
@@ -70,7 +70,7 @@ namespace TuneUP.Services
                 CollectHardwareInfo();
             });
 
-            TelemetryTask2 = Task.Run(async () => {
+            AnonymousIdSyncTask = Task.Run(async () => {
                 await TelemetryTask;
                 while (host == null)
                 {
@@ -179,15 +179,15 @@ namespace TuneUP.Services
 
             try
             {
-                using (RegistryKey PN = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
-                    using (RegistryKey PNN = PN.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                    using (RegistryKey versionKey = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                     {
-                        if (PNN != null)
+                        if (versionKey != null)
                         {
-                            winVer = PNN.GetValue("ProductName")?.ToString();
-                            string buildVal = PNN.GetValue("CurrentBuild")?.ToString();
-                            if (buildVal == null) buildVal = PNN.GetValue("CurrentBuildNumber")?.ToString();
+                            winVer = versionKey.GetValue("ProductName")?.ToString();
+                            string buildVal = versionKey.GetValue("CurrentBuild")?.ToString();
+                            if (buildVal == null) buildVal = versionKey.GetValue("CurrentBuildNumber")?.ToString();
 
                             if (int.TryParse(buildVal, out int buildNum) && buildNum >= 22000)
                             {
@@ -203,13 +203,13 @@ namespace TuneUP.Services
             {
                 try
                 {
-                    using (RegistryKey PN = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
+                    using (RegistryKey versionKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion"))
                     {
-                        if (PN != null)
+                        if (versionKey != null)
                         {
-                            winVer = PN.GetValue("ProductName")?.ToString();
-                            string buildVal = PN.GetValue("CurrentBuild")?.ToString();
-                            if (buildVal == null) buildVal = PN.GetValue("CurrentBuildNumber")?.ToString();
+                            winVer = versionKey.GetValue("ProductName")?.ToString();
+                            string buildVal = versionKey.GetValue("CurrentBuild")?.ToString();
+                            if (buildVal == null) buildVal = versionKey.GetValue("CurrentBuildNumber")?.ToString();
 
                             if (int.TryParse(buildVal, out int buildNum) && buildNum >= 22000)
                             {
@@ -276,7 +276,7 @@ namespace TuneUP.Services
         public async Task SendTelemetryAsync()
         {
             await TelemetryTask;
-            await TelemetryTask2;
+            await AnonymousIdSyncTask;
 
             if (_firstTelemetry)
             {
