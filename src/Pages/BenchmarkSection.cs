@@ -120,7 +120,7 @@ namespace TuneUP.Pages
         /// Treats a character as a digit when int.Parse accepts it on its own, so '7' gives true
         /// while '.', ' ' and letters give false.
         /// </summary>
-        private static bool isN(char c) { try { int.Parse(c.ToString()); } catch { return false; } return true; }
+        private static bool IsDigit(char c) { try { int.Parse(c.ToString()); } catch { return false; } return true; }
 
         /// <summary>
         /// The score comes from CpuScore in the XML that winsat writes. The AES speed is taken from
@@ -170,15 +170,15 @@ namespace TuneUP.Pages
                             // "CPU AES256 Encryption 1234.56 MB/s", digits are gathered up to the
                             // first '.', giving "1234", and the two characters before '/' add "
                             // MB/s".
-                            string asscpu = args.Data.Replace("AES256", "");
+                            string aesLine = args.Data.Replace("AES256", "");
                             aestamam = true;
-                            string aessz = "";
-                            foreach (char i in asscpu)
+                            string aesDigits = "";
+                            foreach (char i in aesLine)
                             {
                                 if (i == '.') break;
-                                if (isN(i)) aessz += i;
+                                if (IsDigit(i)) aesDigits += i;
                             }
-                            aesspeed = aessz;
+                            aesspeed = aesDigits;
                             int starting = args.Data.IndexOf('/');
                             aesspeed = aesspeed + " " + args.Data[starting - 2].ToString() + args.Data[starting - 1].ToString() + "/s";
                         }
@@ -249,11 +249,10 @@ namespace TuneUP.Pages
                     {
                         if (args.Data != null && args.Data.Contains("/s"))
                         {
-                            string vramsize = args.Data;
-                            foreach (char i in vramsize)
+                            foreach (char i in args.Data)
                             {
                                 if (i == '.') break;
-                                if (isN(i)) vramspeed += i;
+                                if (IsDigit(i)) vramspeed += i;
                             }
                             int starting = args.Data.IndexOf('/');
                             vramspeed = vramspeed + " " + args.Data[starting - 2].ToString() + args.Data[starting - 1].ToString() + "/s";
@@ -321,11 +320,10 @@ namespace TuneUP.Pages
                     {
                         if (args.Data != null && args.Data.Contains("/s"))
                         {
-                            string ramsize = args.Data;
-                            foreach (char i in ramsize)
+                            foreach (char i in args.Data)
                             {
                                 if (i == '.') break;
-                                if (isN(i)) ramspeed += i;
+                                if (IsDigit(i)) ramspeed += i;
                             }
                             int starting = args.Data.IndexOf('/');
                             ramspeed = ramspeed + " " + args.Data[starting - 2].ToString() + args.Data[starting - 1].ToString() + "/s";
@@ -378,7 +376,7 @@ namespace TuneUP.Pages
                 long totalFileSize = 2L * 1024 * 1024 * 1024;
 
                 // Asıl hız testi 1. Aşama: Ana diske yoğun sıralı yazma
-                double writeSpeed1 = 0;
+                double writeSpeed = 0;
                 Stopwatch sw1 = new Stopwatch();
                 using (FileStream fsWrite = new FileStream(testFilePath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, customOptions))
                 {
@@ -395,7 +393,7 @@ namespace TuneUP.Pages
                     sw1.Stop();
                 }
                 // 2048 MiB divided by the elapsed seconds, e.g. 4 s gives 512 MiB/s.
-                writeSpeed1 = (totalFileSize / (1024.0 * 1024.0)) / sw1.Elapsed.TotalSeconds;
+                writeSpeed = (totalFileSize / (1024.0 * 1024.0)) / sw1.Elapsed.TotalSeconds;
 
                 // A short pause between the write phase and the read phase.
                 await Task.Delay(1500);
@@ -437,19 +435,19 @@ namespace TuneUP.Pages
                 await Task.WhenAll(tasks);
                 sw2.Stop();
 
-                double readSpeed2 = (totalFileSize / (1024.0 * 1024.0)) / sw2.Elapsed.TotalSeconds;
+                double readSpeed = (totalFileSize / (1024.0 * 1024.0)) / sw2.Elapsed.TotalSeconds;
 
                 if (File.Exists(testFilePath)) File.Delete(testFilePath);
 
                 // Adds 3 to the read speed divided by 400 and caps the result at 9.9, e.g. 2000
                 // MiB/s gives 8.0, while 3000 MiB/s gives 10.5 and is capped to 9.9.
-                double score = Math.Min(9.9, (readSpeed2 / 400.0) + 3.0);
+                double score = Math.Min(9.9, (readSpeed / 400.0) + 3.0);
 
                 // Lokalizasyon süslenmeleri
                 string extraInfo = string.Format(
                     LocalizationManager.Instance["Benchmark_Disk_Speed_Format"],
-                    readSpeed2,
-                    writeSpeed1
+                    readSpeed,
+                    writeSpeed
                 );
 
                 return (score, extraInfo);
