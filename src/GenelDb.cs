@@ -59,7 +59,7 @@ namespace TuneUP
         private async Task GetDataAsync()
         {
             string documents = $"{EnvConfig.Get("FIRESTORE_URL") ?? "https://firestore.googleapis.com"}/v1/projects/{EnvConfig.Get("FIREBASE_PROJECT_ID") ?? "your-firebase-project-id"}/databases/(default)/documents";
-            string secondMessageLink = $"{documents}/TuneUpDB/app";
+            string urlAppInfo = $"{documents}/TuneUpDB/app";
             string urlBlacklist = $"{documents}/TuneUpDB/blacklist";
 
             // One client serves both requests, which run one after the other, so the blacklist is
@@ -69,7 +69,7 @@ namespace TuneUP
                 // --- 1. Fetch App Info ---
                 try
                 {
-                    HttpResponseMessage response = await client.GetAsync(secondMessageLink);
+                    HttpResponseMessage response = await client.GetAsync(urlAppInfo);
 
                     if (response.IsSuccessStatusCode)
                     {

@@ -1186,12 +1186,12 @@ namespace TuneUP.Pages
                 // Interlocked keeps the count right as continuations finish on different threads.
                 int totalTasks = tasks.Count;
                 int completedTasks = 0;
-                var tasks2 = new List<Task>();
+                var progressTasks = new List<Task>();
                 foreach (var task in tasks)
                 {
                     // ContinueWith runs whether the task succeeded or faulted, so a failed cleanup
                     // still moves the ring forward.
-                    tasks2.Add(task.ContinueWith(prev =>
+                    progressTasks.Add(task.ContinueWith(prev =>
                     {
                         int completed = Interlocked.Increment(ref completedTasks);
                         double pct = totalTasks > 0 ? (double)completed / totalTasks * 100.0 : 100.0;
@@ -1210,9 +1210,9 @@ namespace TuneUP.Pages
                     {
                         // With no option checked, nothing is credited or logged, but the flow
                         // still ends in the success state after the 1.5-second minimum.
-                        if (tasks2.Count > 0)
+                        if (progressTasks.Count > 0)
                         {
-                            await Task.WhenAll(tasks2);
+                            await Task.WhenAll(progressTasks);
                             var cleanedBytes = _lastScanTotalBytes;
                             CleanupStats.AddCleanedBytes(_lastScanTotalBytes);
                             _lastScanTotalBytes = 0;
@@ -1365,10 +1365,10 @@ namespace TuneUP.Pages
                 // by 100 / totalTasks.
                 int totalTasks = tasks.Count;
                 int completedTasks = 0;
-                var tasks2 = new List<Task>();
+                var progressTasks = new List<Task>();
                 foreach (var task in tasks)
                 {
-                    tasks2.Add(task.ContinueWith(prev =>
+                    progressTasks.Add(task.ContinueWith(prev =>
                     {
                         int completed = Interlocked.Increment(ref completedTasks);
                         double pct = totalTasks > 0 ? (double)completed / totalTasks * 100.0 : 100.0;
@@ -1382,7 +1382,7 @@ namespace TuneUP.Pages
                     {
                         // Each scan task catches its own failures, so the continuations complete
                         // normally and this catch only covers anything else.
-                        await Task.WhenAll(tasks2);
+                        await Task.WhenAll(progressTasks);
                     }
                     catch
                     {

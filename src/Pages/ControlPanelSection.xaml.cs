@@ -643,14 +643,13 @@ namespace TuneUP.Pages
         /// </summary>
         private async Task<int> CalculateOptimizationScore()
         {
-            long TempGB = await TemizlikMain.AITara();
+            long tempBytes = await TemizlikMain.AITara();
             int updateCount = SoftwareUpdateSection.GetUpdateCount();
 
             int score = 100;
 
-            // The divisor is 1024³, so TempGB is treated as a byte count and converted to GiB here
-            // whatever its name says.
-            int tempPenalty = (int)Math.Round((TempGB / 1073741824.0) * 10);
+            // The divisor is 1024³, so the byte count is converted to GiB here.
+            int tempPenalty = (int)Math.Round((tempBytes / 1073741824.0) * 10);
             int updatePenalty = updateCount * 2;
 
             return Math.Clamp(score - tempPenalty - updatePenalty, 0, 100);

@@ -396,12 +396,12 @@ namespace TuneUP.Pages
             }
         }
 
-        private bool IsBlackListed(string blackid)
+        private bool IsBlackListed(string packageId)
         {
             // With no database or list loaded, nothing is treated as blacklisted; otherwise
             // membership follows the list's own Contains.
             if (Host?.geneldb?.blackList == null) return false;
-            if (Host.geneldb.blackList.Contains(blackid))
+            if (Host.geneldb.blackList.Contains(packageId))
                 return true;
             return false;
         }

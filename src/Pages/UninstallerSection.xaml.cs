@@ -1113,14 +1113,14 @@ namespace TuneUP.Pages
                             else
                             {
                                 // These SOFTWARE subkeys are never searched one level down.
-                                var extraKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+                                var skippedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                                 {
                                     "Microsoft", "Windows", "Classes", "Clients", "RegisteredApplications", "Policies"
                                 };
 
                                 // Names of two characters or fewer are not searched either. A
                                 // key this process may not write is passed over, not the rest.
-                                if (!extraKeys.Contains(subKeyName) && subKeyName.Length > 2)
+                                if (!skippedKeys.Contains(subKeyName) && subKeyName.Length > 2)
                                 {
                                     try
                                     {
