@@ -61,9 +61,8 @@ internal class WindowsMain
                     // Standard error is drained before WaitForExit. Reading it only after waiting
                     // could deadlock if the child filled the pipe buffer and blocked on writing,
                     // so this order has to be kept.
-                    var stdErr = p.StandardError.ReadToEnd();
+                    p.StandardError.ReadToEnd();
                     p.WaitForExit();
-                    _ = stdErr.Length;
                 }
                 catch
                 {

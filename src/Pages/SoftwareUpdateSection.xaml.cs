@@ -641,7 +641,7 @@ namespace TuneUP.Pages
                 if (success)
                 {
                     appInfo.SetStatus(UpdateStatus.Completed);
-                    TimelineHistory.AddEntry($"Update", $"{appInfo.Name} uygulaması başarıyla güncellendi.", $"Successfully updated {appInfo.Name}.");
+                    TimelineHistory.AddEntry("Update", $"{appInfo.Name} uygulaması başarıyla güncellendi.", $"Successfully updated {appInfo.Name}.");
                 }
                 else
                 {
@@ -682,7 +682,7 @@ namespace TuneUP.Pages
                     if (success)
                     {
                         app.SetStatus(UpdateStatus.Completed);
-                        TimelineHistory.AddEntry($"Update", $"{app.Name} uygulaması başarıyla güncellendi.", $"Successfully updated {app.Name}.");
+                        TimelineHistory.AddEntry("Update", $"{app.Name} uygulaması başarıyla güncellendi.", $"Successfully updated {app.Name}.");
                     }
                     else
                     {
