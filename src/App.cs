@@ -24,7 +24,6 @@ public partial class App : Application
 
     protected override void OnStartup(StartupEventArgs e)
     {
-        // متغیر محلی برای مقداردهی ایجاد می‌شود
         bool createdNew;
         _instanceMutex = new Mutex(true, "TuneUPWpfSingleton", out createdNew);
         if (!createdNew)

@@ -447,7 +447,7 @@ namespace TuneUP.Components
             }
             catch
             {
-                return false; // eriþim yoksa veya iþlem listesi alýnamadýysa false dön
+                return false; // erişim yoksa veya işlem listesi alınamadıysa false dön
             }
         }
 
